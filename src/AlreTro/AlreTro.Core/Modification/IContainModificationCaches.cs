@@ -1,0 +1,9 @@
+namespace AlreTro.Modification
+{
+    internal interface IContainModificationCaches
+    {
+        void InitializeInvariantCaches();
+        void InitializeVariantCaches();
+        void ClearVariantCaches();
+    }
+}

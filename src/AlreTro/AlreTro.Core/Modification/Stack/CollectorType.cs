@@ -1,0 +1,10 @@
+namespace AlreTro.Modification.Stack
+{
+    internal enum CollectorType
+    {
+        None = 0,
+        Dup,
+        Skip,
+        Collect,
+    }
+}

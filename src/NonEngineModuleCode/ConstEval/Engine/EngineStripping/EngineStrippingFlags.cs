@@ -1,0 +1,11 @@
+namespace AlreTro.EngineStripping
+{
+    public enum EngineStrippingFlags
+    {
+        EnableAnalytics,
+        EnablePerformanceReporting,
+        EnableUnityConnect,
+        EnableCrashReporting,
+        EnableVR
+    }
+}
