@@ -344,7 +344,7 @@ namespace AlreTro.Modification
             // Removing a single instruction is much easier
             if (range.IsSingle)
             {
-                Remove(range.Start, default(Instruction));
+                Remove(range.Start, newBranchTarget);
             }
             else
             {
@@ -430,6 +430,36 @@ namespace AlreTro.Modification
         public Instruction Create(ReplacementInstruction replacementInstruction)
         {
             return Create(replacementInstruction.OpCode, replacementInstruction.Operand);
+        }
+
+        // An int operand of ldloca/ldarga(.s) is a local index or a raw argument index (this = 0)
+        public Instruction Create(OpCode opCode, object operand)
+        {
+            var body = Processor.Body;
+            switch (operand)
+            {
+                case null: return Processor.Create(opCode);
+                case int index when opCode.OperandType == OperandType.InlineVar || opCode.OperandType == OperandType.ShortInlineVar:
+                    return Processor.Create(opCode, body.Variables[index]);
+                case int index when opCode.OperandType == OperandType.InlineArg || opCode.OperandType == OperandType.ShortInlineArg:
+                    return Processor.Create(opCode, body.Method.HasThis ? (index == 0 ? body.ThisParameter : body.Method.Parameters[index - 1]) : body.Method.Parameters[index]);
+                case int value: return Processor.Create(opCode, value);
+                case sbyte value: return Processor.Create(opCode, value);
+                case byte value: return Processor.Create(opCode, value);
+                case long value: return Processor.Create(opCode, value);
+                case float value: return Processor.Create(opCode, value);
+                case double value: return Processor.Create(opCode, value);
+                case string value: return Processor.Create(opCode, value);
+                case TypeReference value: return Processor.Create(opCode, value);
+                case MethodReference value: return Processor.Create(opCode, value);
+                case FieldReference value: return Processor.Create(opCode, value);
+                case CallSite value: return Processor.Create(opCode, value);
+                case Instruction value: return Processor.Create(opCode, value);
+                case Instruction[] value: return Processor.Create(opCode, value);
+                case VariableDefinition value: return Processor.Create(opCode, value);
+                case ParameterDefinition value: return Processor.Create(opCode, value);
+            }
+            throw new ArgumentException($"Unsupported operand {operand} for {opCode}");
         }
 
         // Collects any exception handlers that may need to be removed because of removal of a single instruction

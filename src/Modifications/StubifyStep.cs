@@ -38,7 +38,7 @@ namespace AlreTro.Steps
 					continue;
 				}
 
-				if (token.Value == StubAction.NotStubbed)
+				if (token.Value == StubAction.None)
 				{
 					continue;
 				}

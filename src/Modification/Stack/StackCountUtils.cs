@@ -8,7 +8,7 @@ namespace AlreTro.Modification.Stack
 {
     internal static class StackCountUtils
     {
-        public static int PopCountFor(Instruction ins)
+        public static int PopCountFor(this Instruction ins)
         {
             var min = ins.OpCode.StackBehaviourPop.StackCount();
 
@@ -32,7 +32,7 @@ namespace AlreTro.Modification.Stack
             return min;
         }
 
-        public static int PushCountFor(Instruction ins)
+        public static int PushCountFor(this Instruction ins)
         {
             var min = ins.OpCode.StackBehaviourPush.StackCount();
 
@@ -50,7 +50,7 @@ namespace AlreTro.Modification.Stack
             return min;
         }
 
-        public static int NetStackCountFor(Instruction ins)
+        public static int NetStackCountFor(this Instruction ins)
         {
             if (ins == null)
                 throw new ArgumentNullException("ins");

@@ -5,5 +5,8 @@ namespace AlreTro.Modification
         NoneAvailable = 0,
         Modified,
         WaitingOnDependencies,
+        Unmodified = NoneAvailable,
+        ValidState = NoneAvailable,
+        PerformedChanges = Modified,
     }
 }

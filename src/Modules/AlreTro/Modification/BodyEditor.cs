@@ -165,7 +165,8 @@ namespace AlreTro.Modification
             }
             catch (AbortedEditException ex)
             {
-                _context.ModificationTracker.RecordAborted(new Stats.AbortedAction(_body, lastAttemptedMod, _associatedFeature, lastAppliedAction, ex));
+                if (lastAppliedAction != null)
+                    _context.ModificationTracker.RecordAborted(new Stats.AbortedAction(_body, lastAttemptedMod, _associatedFeature, lastAppliedAction, ex));
                 throw;
             }
         }

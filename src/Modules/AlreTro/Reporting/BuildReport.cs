@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Mono.Cecil;
-using UnityEditorInternal.EditorToLinkerData;
-using UnityEditorInternal.LinkerToEditorData;
+using static UnityEditorInternal.EditorToLinkerData;
+using static UnityEditorInternal.LinkerToEditorData;
 
 namespace AlreTro.EngineStripping.Reporting
 {

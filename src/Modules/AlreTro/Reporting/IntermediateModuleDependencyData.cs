@@ -1,7 +1,7 @@
 using JetBrains.Annotations;
 using Mono.Cecil;
-using UnityEditorInternal.EditorToLinkerData;
-using UnityEditorInternal.LinkerToEditorData;
+using static UnityEditorInternal.EditorToLinkerData;
+using static UnityEditorInternal.LinkerToEditorData;
 using static UnityEditorInternal.LinkerToEditorData.ReportData;
 
 namespace AlreTro.EngineStripping.Reporting

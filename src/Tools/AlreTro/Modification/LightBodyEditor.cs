@@ -5,7 +5,7 @@ namespace AlreTro.Modification
 {
     public static class LightBodyEditor
     {
-        public static void ReplaceBody(LorvoMex context, MethodDefinition method, string feature, ReplacementInstruction[] replacementSequence)
+        public static void ReplaceBody(LorvoMex context, MethodDefinition method, string feature, params ReplacementInstruction[] replacementSequence)
         {
             EditMethod(context, method, feature, (modContext, pendingEdits) =>
             {

@@ -112,6 +112,24 @@ namespace AlreTro.Steps.Modification
     public class CleanupUnusedLocalsStep : BaseMethodModificationStep
     {
         public override Feature AssociatedFeature => Feature.CleanupUnusedLocals;
+
+        protected override PassResult Process(MethodDefinition method)
+        {
+            var used = new HashSet<VariableDefinition>();
+            foreach (var ins in Inspector.Scan.LocalsUsages)
+                used.Add(method.Body.GetVariableDefinitionForLocal(ins));
+
+            using (var pendingEdits = Edit())
+            {
+                foreach (var variable in method.Body.Variables)
+                {
+                    if (!used.Contains(variable))
+                        pendingEdits.Remove(variable);
+                }
+
+                return pendingEdits.Apply();
+            }
+        }
     }
 }
 
