@@ -13,6 +13,7 @@ namespace Mono.Linker.Steps
         readonly HashSet<IMetadataTokenProvider> _handled = new HashSet<IMetadataTokenProvider>();
         readonly HashSet<AssemblyDefinition> _initialized = new HashSet<AssemblyDefinition>();
         readonly List<MethodDefinition> _unreachableBodies = new List<MethodDefinition>();
+        readonly HashSet<MethodDefinition> _roots = new HashSet<MethodDefinition>();
         readonly List<AttributeProviderPair> _lateAttributes = new List<AttributeProviderPair>();
         readonly List<ModuleDefinition> _markedModules = new List<ModuleDefinition>();
         int _changes;
@@ -28,6 +29,7 @@ namespace Mono.Linker.Steps
             _handled.Clear();
             _initialized.Clear();
             _unreachableBodies.Clear();
+            _roots.Clear();
             _lateAttributes.Clear();
             _markedModules.Clear();
 
@@ -97,8 +99,10 @@ namespace Mono.Linker.Steps
 
             foreach (var method in type.Methods)
             {
-                if (Annotations.IsMarked(method))
-                    MarkMethod(method);
+                if (!Annotations.IsMarked(method))
+                    continue;
+                _roots.Add(method);
+                MarkMethod(method);
             }
 
             foreach (var property in type.Properties)
@@ -611,6 +615,8 @@ namespace Mono.Linker.Steps
         {
             var type = method.DeclaringType;
             if (method.IsStatic || method.IsConstructor || type.IsValueType || type.IsInterface || Annotations.IsInstantiated(type))
+                return false;
+            if (_roots.Contains(method) || Annotations.GetPreserve(type) != TypePreserve.Nothing)
                 return false;
             if (Annotations.GetAction(type.Module.Assembly) != AssemblyAction.Link || Annotations.GetAction(method) == MethodAction.ForceParse)
                 return false;

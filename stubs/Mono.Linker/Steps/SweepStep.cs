@@ -59,8 +59,8 @@ namespace Mono.Linker.Steps
                     SweepType(type);
                     continue;
                 }
-                types.Remove(type);
                 ElementRemoved(type);
+                types.Remove(type);
             }
         }
 
@@ -76,8 +76,8 @@ namespace Mono.Linker.Steps
                     SweepCustomAttributes(iface);
                     continue;
                 }
-                type.Interfaces.Remove(iface);
                 InterfaceRemoved(type, iface);
+                type.Interfaces.Remove(iface);
             }
 
             foreach (var parameter in type.GenericParameters)
@@ -90,8 +90,8 @@ namespace Mono.Linker.Steps
                     SweepCustomAttributes(field);
                     continue;
                 }
-                type.Fields.Remove(field);
                 ElementRemoved(field);
+                type.Fields.Remove(field);
             }
 
             foreach (var method in type.Methods.ToList())
@@ -101,8 +101,8 @@ namespace Mono.Linker.Steps
                     SweepMethod(method);
                     continue;
                 }
-                type.Methods.Remove(method);
                 ElementRemoved(method);
+                type.Methods.Remove(method);
             }
 
             foreach (var member in CleanStep.RemoveOrphanedMembers(type))
@@ -138,8 +138,8 @@ namespace Mono.Linker.Steps
             {
                 if (Annotations.IsMarked(attribute))
                     continue;
-                provider.CustomAttributes.Remove(attribute);
                 CustomAttributeUsageRemoved(provider, attribute);
+                provider.CustomAttributes.Remove(attribute);
             }
         }
 
@@ -163,8 +163,8 @@ namespace Mono.Linker.Steps
             {
                 if (used.Contains(reference.Name))
                     continue;
-                module.AssemblyReferences.Remove(reference);
                 ReferenceRemoved(assembly, reference);
+                module.AssemblyReferences.Remove(reference);
             }
         }
 

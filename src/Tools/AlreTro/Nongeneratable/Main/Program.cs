@@ -43,7 +43,7 @@ namespace AlreTro
             }
             catch (Exception e)
             {
-                Console.Error.WriteLine(e.InnerException == null ? e.Message : $"{e.Message} ({e.InnerException.Message})");
+                Console.Error.WriteLine(Environment.GetEnvironmentVariable("DBG") != null ? e.ToString() : e.InnerException == null ? e.Message : $"{e.Message} ({e.InnerException.Message})");
                 return 1;
             }
         }
@@ -153,8 +153,6 @@ namespace AlreTro
         static void BuildPipeline(LorvoMex context)
         {
             var pipeline = context.Pipeline;
-            foreach (var file in LinkerOptions.IncludeLinkXml ?? new List<NPath>())
-                pipeline.AppendStep(new UnityResolveFromXmlStep(file.ToString()));
             foreach (var file in LinkerOptions.IncludeAssembly ?? new NPath[0])
                 pipeline.AppendStep(new ResolveFromAssemblyStep(file.ToString(), RootVisibility.Any));
             foreach (var file in LinkerOptions.IncludePublicAssembly ?? new NPath[0])
@@ -162,6 +160,8 @@ namespace AlreTro
             foreach (var directory in LinkerOptions.IncludeDirectory ?? new NPath[0])
                 foreach (var file in directory.Files("*.dll").Concat(directory.Files("*.exe")))
                     pipeline.AppendStep(new ResolveFromAssemblyStep(file.ToString(), RootVisibility.Any));
+            foreach (var file in LinkerOptions.IncludeLinkXml ?? new List<NPath>())
+                pipeline.AppendStep(new UnityResolveFromXmlStep(file.ToString()));
             foreach (var file in LinkerOptions.IncludeXApi ?? new string[0])
                 pipeline.AppendStep(new ResolveFromXApiStep(new XPathDocument(file)));
 
