@@ -1,11 +1,10 @@
 using Mono.Cecil;
-using Mono.Linker;
 using Mono.Linker.Steps;
 using AlreTro.Diagnostic;
 
 namespace AlreTro.Steps
 {
-	public class UnitySweepStep : SweepStep, IStep
+	public class UnitySweepStep : SweepStep
 	{
 		SweepReport _report;
 
@@ -18,12 +17,12 @@ namespace AlreTro.Steps
 
 		protected override bool DeleteUnmarkedAssemblies => !Context.DoNotDeleteAssemblies;
 
-		public new void Process(LinkContext context)
+		protected override void Process()
 		{
 			_report = new SweepReport();
-			((LorvoMex)context).SweepReports.Add(_report);
+			Context.SweepReports.Add(_report);
 
-			base.Process(context);
+			base.Process();
 
 			if (LinkerOptions.EnableReport)
 				_report.WriteToDefaultLocation(Context);

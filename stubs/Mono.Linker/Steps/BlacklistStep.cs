@@ -11,12 +11,12 @@ namespace Mono.Linker.Steps
     {
         protected override void Process()
         {
-            foreach (var assembly in Context.GetAssemblies())
+            foreach (var assembly in Context.GetAssemblies().Where(a => Annotations.GetAction(a) == AssemblyAction.Link))
             {
                 foreach (var resource in assembly.MainModule.Resources.OfType<EmbeddedResource>().Where(IsLinkerDescriptor).ToList())
                 {
                     Context.Pipeline.AddStepAfter(typeof(BlacklistStep), GetExternalResolveStep(resource, assembly));
-                    if (Context.StripResources && Annotations.GetAction(assembly) == AssemblyAction.Link)
+                    if (Context.StripResources)
                         assembly.MainModule.Resources.Remove(resource);
                 }
             }

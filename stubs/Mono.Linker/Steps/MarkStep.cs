@@ -16,6 +16,7 @@ namespace Mono.Linker.Steps
         readonly HashSet<MethodDefinition> _roots = new HashSet<MethodDefinition>();
         readonly List<AttributeProviderPair> _lateAttributes = new List<AttributeProviderPair>();
         readonly List<ModuleDefinition> _markedModules = new List<ModuleDefinition>();
+        readonly Dictionary<ModuleDefinition, bool> _referencesLinked = new Dictionary<ModuleDefinition, bool>();
         int _changes;
 
         protected LinkContext Context => _context;
@@ -32,6 +33,7 @@ namespace Mono.Linker.Steps
             _roots.Clear();
             _lateAttributes.Clear();
             _markedModules.Clear();
+            _referencesLinked.Clear();
 
             foreach (var assembly in context.GetAssemblies())
                 Initialize(assembly);
@@ -223,7 +225,41 @@ namespace Mono.Linker.Steps
             if (!method.HasBody)
                 return false;
 
-            return Annotations.GetAction(method.Module.Assembly) != AssemblyAction.Delete || Annotations.GetAction(method) == MethodAction.ForceParse;
+            switch (Annotations.GetAction(method.Module.Assembly))
+            {
+                case AssemblyAction.Skip:
+                case AssemblyAction.Copy:
+                case AssemblyAction.Save:
+                case AssemblyAction.Delete:
+                    return ReferencesLinkedAssembly(method.Module) || Annotations.GetAction(method) == MethodAction.ForceParse;
+                default:
+                    return true;
+            }
+        }
+
+        bool ReferencesLinkedAssembly(ModuleDefinition module)
+        {
+            if (_referencesLinked.TryGetValue(module, out var result))
+                return result;
+
+            foreach (var reference in module.AssemblyReferences)
+            {
+                AssemblyDefinition assembly;
+                try
+                {
+                    assembly = _context.Resolve(reference);
+                }
+                catch (AssemblyResolutionException)
+                {
+                    continue;
+                }
+                if (assembly == null)
+                    continue;
+                var action = Annotations.GetAction(assembly);
+                if (action != AssemblyAction.Skip && action != AssemblyAction.Copy && action != AssemblyAction.Save && action != AssemblyAction.Delete)
+                    result = true;
+            }
+            return _referencesLinked[module] = result;
         }
 
         protected virtual bool AlwaysMarkTypeAsInstantiated(TypeDefinition type)
@@ -532,7 +568,7 @@ namespace Mono.Linker.Steps
                 var overrides = Annotations.GetOverrides(method);
                 if (overrides != null)
                 {
-                    foreach (var @override in overrides.ToArray())
+                    foreach (var @override in overrides)
                     {
                         if (ShouldMarkOverride(method, @override.Override))
                             MarkMethod(@override.Override);

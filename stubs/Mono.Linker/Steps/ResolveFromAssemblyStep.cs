@@ -49,7 +49,8 @@ namespace Mono.Linker.Steps
 
             Context.Tracer.AddDependency(type, true);
             Annotations.Mark(type);
-            Annotations.SetPreserve(type, TypePreserve.All);
+            if (_visibility == RootVisibility.Any)
+                Annotations.SetPreserve(type, TypePreserve.All);
 
             foreach (var field in type.Fields)
             {
@@ -65,11 +66,13 @@ namespace Mono.Linker.Steps
                 Annotations.SetAction(method, MethodAction.ForceParse);
             }
 
-            foreach (var property in type.Properties)
-                Annotations.Mark(property);
-
-            foreach (var @event in type.Events)
-                Annotations.Mark(@event);
+            if (_visibility == RootVisibility.Any)
+            {
+                foreach (var property in type.Properties)
+                    Annotations.Mark(property);
+                foreach (var @event in type.Events)
+                    Annotations.Mark(@event);
+            }
 
             foreach (var nested in type.NestedTypes)
                 MarkType(nested);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Mono.Cecil;
+using Mono.Cecil.Cil;
 using Mono.Collections.Generic;
 
 namespace Mono.Linker.Steps
@@ -146,10 +147,16 @@ namespace Mono.Linker.Steps
         void SweepReferences(AssemblyDefinition assembly)
         {
             var module = assembly.MainModule;
+            var unreachable = module.GetTypes().Where(t => !Annotations.IsInstantiated(t)).SelectMany(t => t.Methods)
+                .Where(m => m.HasBody && Annotations.GetAction(m) == MethodAction.ConvertToThrow).ToDictionary(m => m, m => m.Body);
+            foreach (var method in unreachable.Keys)
+                method.Body = new MethodBody(method);
             HashSet<string> used;
             using (var stream = new MemoryStream())
             {
                 module.Write(stream);
+                foreach (var pair in unreachable)
+                    pair.Key.Body = pair.Value;
                 stream.Position = 0;
                 using (var written = ModuleDefinition.ReadModule(stream))
                 {

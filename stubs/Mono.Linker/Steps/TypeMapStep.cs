@@ -121,6 +121,8 @@ namespace Mono.Linker.Steps
 
         void AnnotateMethods(MethodDefinition @base, MethodDefinition @override)
         {
+            if (Annotations.GetBaseMethods(@override)?.Contains(@base) == true)
+                return;
             Annotations.AddBaseMethod(@override, @base);
             Annotations.AddOverride(@base, @override);
         }

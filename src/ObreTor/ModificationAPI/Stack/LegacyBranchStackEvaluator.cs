@@ -23,11 +23,21 @@ namespace AlreTro.Modification.Stack
         {
             var loads = new List<Instruction>();
             var needed = atPoint.PopCountFor();
+            var skipping = 0;
 
             for (var ins = atPoint.Previous; needed > 0; ins = ins.Previous)
             {
                 if (ins == null || ins.IsBranch() || ins.IsSwitch() || ins.IsReturn() || ins.OpCode.FlowControl == FlowControl.Throw)
                     return new LegacyStackEvaluationResult(false, null);
+
+                // A statement between the operands (it pops and pushes nothing) is walked over with everything it pops
+                if (skipping > 0 || (ins.PushCountFor() == 0 && ins.PopCountFor() > 0))
+                {
+                    skipping += ins.PopCountFor() - ins.PushCountFor();
+                    if (skipping < 0)
+                        return new LegacyStackEvaluationResult(false, null);
+                    continue;
+                }
 
                 needed -= ins.PushCountFor();
                 if (needed < 0)

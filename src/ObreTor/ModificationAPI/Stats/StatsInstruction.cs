@@ -9,7 +9,7 @@ namespace AlreTro.Modification.Stats
 
         public StatsInstruction(Instruction instruction)
         {
-            _text = $"{instruction.OpCode}{FormatOperand(instruction.Operand)}";
+            _text = $"{FormatLabel(instruction)}: {instruction.OpCode}{FormatOperand(instruction.Operand)}";
         }
 
         public StatsInstruction(ReplacementInstruction replacement)

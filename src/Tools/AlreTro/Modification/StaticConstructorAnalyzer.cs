@@ -77,10 +77,7 @@ namespace AlreTro.Modification
 
         private bool IsInitializedBefore(Instruction ins, TypeReference type)
         {
-            if (_initializedOnEntry == null)
-                ((IContainModificationCaches)this).InitializeInvariantCaches();
-
-            if (!type.IsGenericInstance && _initializedOnEntry.Contains(type.Resolve()))
+            if (!type.IsGenericInstance && InitializedOnEntry().Contains(type.Resolve()))
                 return true;
 
             // Conservative linear scan: only instructions that run on every path to `ins`
@@ -138,9 +135,12 @@ namespace AlreTro.Modification
             return type.HasMethods && type.Methods.Any(m => m.IsConstructor && m.IsStatic);
         }
 
-        void IContainModificationCaches.InitializeInvariantCaches()
+        // Computed on first use rather than in InitializeInvariantCaches: that runs in parallel, and resolving types may load assemblies
+        private HashSet<TypeDefinition> InitializedOnEntry()
         {
-            // Per body facts only: this runs in parallel for many bodies
+            if (_initializedOnEntry != null)
+                return _initializedOnEntry;
+
             var initialized = new HashSet<TypeDefinition>();
             var caller = _inspector.Body.Method;
             var callerType = caller.DeclaringType;
@@ -159,7 +159,11 @@ namespace AlreTro.Modification
                 }
             }
 
-            _initializedOnEntry = initialized;
+            return _initializedOnEntry = initialized;
+        }
+
+        void IContainModificationCaches.InitializeInvariantCaches()
+        {
         }
 
         void IContainModificationCaches.InitializeVariantCaches()

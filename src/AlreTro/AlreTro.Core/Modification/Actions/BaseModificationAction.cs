@@ -9,7 +9,7 @@ namespace AlreTro.Modification.Actions
 {
     internal abstract class BaseModificationAction : IModificationAction
     {
-        public string Name => GetType().Name;
+        public virtual string Name => GetType().Name;
 
         protected virtual IEnumerable<Instruction> Removes => Enumerable.Empty<Instruction>();
 

@@ -16,6 +16,8 @@ namespace AlreTro.Modification.Actions
             return new MakePublic(field);
         }
 
+        public override string Name => $"MakePublic {_field.FullName}";
+
         public override void Apply(MethodDefinition method)
         {
             _field.IsPublic = true;

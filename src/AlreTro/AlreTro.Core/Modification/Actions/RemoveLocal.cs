@@ -6,11 +6,15 @@ namespace AlreTro.Modification.Actions
     internal class RemoveLocal : BaseModificationAction
     {
         private readonly VariableDefinition _variable;
+        private readonly string _name;
 
         private RemoveLocal(VariableDefinition variable)
         {
             _variable = variable;
+            _name = $"RemoveLocal V_{variable.Index} ({variable.VariableType})";
         }
+
+        public override string Name => _name;
 
         public static IModificationAction Create(VariableDefinition variable)
         {
