@@ -12,7 +12,6 @@ namespace AlreTro.Steps
 		const string StubMessage = "Error: called method that could not be resolved at link time";
 
 		readonly Dictionary<ModuleDefinition, MethodReference> _importedExceptionCtors = new Dictionary<ModuleDefinition, MethodReference>();
-		readonly Dictionary<string, TypeDefinition> _stubTypes = new Dictionary<string, TypeDefinition>();
 
 		public AddUnresolvedStubsStep()
 		{
@@ -41,10 +40,6 @@ namespace AlreTro.Steps
 			if (existing != null)
 				return existing;
 
-			TypeDefinition stub;
-			if (_stubTypes.TryGetValue(reference.FullName, out stub))
-				return stub;
-
 			TypeDefinition declaringType = null;
 			ModuleDefinition module;
 			if (reference.DeclaringType != null)
@@ -60,9 +55,12 @@ namespace AlreTro.Steps
 				return null;
 
 			var attributes = declaringType == null ? TypeAttributes.Public : TypeAttributes.NestedPublic;
-			stub = new TypeDefinition(reference.Namespace, reference.Name, attributes | TypeAttributes.BeforeFieldInit, module.TypeSystem.Object);
+			var stub = new TypeDefinition(reference.Namespace, reference.Name, attributes | TypeAttributes.BeforeFieldInit, module.TypeSystem.Object);
 			if (reference.IsValueType)
+			{
+				stub.Attributes |= TypeAttributes.Sealed | TypeAttributes.SequentialLayout;
 				stub.BaseType = module.ImportReference(Context.Resolve(module.TypeSystem.CoreLibrary).MainModule.GetType("System.ValueType"));
+			}
 			foreach (var parameter in reference.GenericParameters)
 				stub.GenericParameters.Add(new GenericParameter(parameter.Name, stub));
 
@@ -71,22 +69,23 @@ namespace AlreTro.Steps
 			else
 				module.Types.Add(stub);
 
-			_stubTypes.Add(reference.FullName, stub);
 			Annotations.Mark(stub);
 			return stub;
 		}
 
 		void AddStubMethod(MethodReference reference)
 		{
+			reference = reference.GetElementMethod();
 			var type = GetOrAddStubType(reference.DeclaringType);
 			if (type == null || reference.Resolve() != null)
 				return;
 
-			var stub = new MethodDefinition(reference.Name, MethodAttributes.Public | MethodAttributes.HideBySig, type.Module.TypeSystem.Void);
+			var attributes = MethodAttributes.Public | MethodAttributes.HideBySig;
 			if (!reference.HasThis)
-				stub.Attributes |= MethodAttributes.Static;
+				attributes |= MethodAttributes.Static;
 			if (reference.Name == ".ctor" || reference.Name == ".cctor")
-				stub.Attributes |= MethodAttributes.SpecialName | MethodAttributes.RTSpecialName;
+				attributes |= MethodAttributes.SpecialName | MethodAttributes.RTSpecialName;
+			var stub = new MethodDefinition(reference.Name, attributes, type.Module.TypeSystem.Void);
 			foreach (var parameter in reference.GenericParameters)
 				stub.GenericParameters.Add(new GenericParameter(parameter.Name, stub));
 			type.Methods.Add(stub);

@@ -12,8 +12,6 @@ namespace Mono.Linker
 
         public bool IgnoreUnresolved { get; set; }
 
-        public IEnumerable<string> SearchDirectories => _directories;
-
         public void AddSearchDirectory(string directory)
         {
             _directories.Add(directory);

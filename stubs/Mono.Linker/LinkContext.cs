@@ -68,11 +68,6 @@ namespace Mono.Linker
             _parameters[key] = value;
         }
 
-        public bool HasParameter(string key)
-        {
-            return _parameters.ContainsKey(key);
-        }
-
         public string GetParameter(string key)
         {
             return _parameters.TryGetValue(key, out var value) ? value : null;
@@ -81,7 +76,12 @@ namespace Mono.Linker
         public AssemblyDefinition Resolve(string name)
         {
             if (!File.Exists(name))
+            {
+                var extension = Path.GetExtension(name);
+                if (extension == ".dll" || extension == ".exe")
+                    name = Path.GetFileNameWithoutExtension(name);
                 return Resolve(new AssemblyNameReference(name, new Version()));
+            }
 
             var assembly = AssemblyDefinition.ReadAssembly(name, _readerParameters);
             var cached = _resolver.GetCached(assembly.Name.Name);

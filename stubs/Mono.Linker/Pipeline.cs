@@ -52,11 +52,6 @@ namespace Mono.Linker
             return IndexOf(target) >= 0;
         }
 
-        public IStep[] GetSteps()
-        {
-            return _steps.ToArray();
-        }
-
         public void Process(LinkContext context)
         {
             while (_next < _steps.Count)

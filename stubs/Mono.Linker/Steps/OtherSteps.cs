@@ -1,6 +1,5 @@
 // Stand-in for Mono.Linker (outside library): written from AlreTro's callers.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -15,12 +14,11 @@ namespace Mono.Linker.Steps
             if (Annotations.GetAction(assembly) != AssemblyAction.Link)
                 return;
             foreach (var type in assembly.MainModule.GetTypes())
-                RemoveOrphanedMembers(type);
+                RemoveOrphanedMembers(type, member => { });
         }
 
-        internal static List<IMemberDefinition> RemoveOrphanedMembers(TypeDefinition type)
+        internal static void RemoveOrphanedMembers(TypeDefinition type, Action<IMetadataTokenProvider> removing)
         {
-            var removed = new List<IMemberDefinition>();
             foreach (var property in type.Properties.ToList())
             {
                 if (property.GetMethod != null && !type.Methods.Contains(property.GetMethod))
@@ -29,8 +27,8 @@ namespace Mono.Linker.Steps
                     property.SetMethod = null;
                 if (property.GetMethod == null && property.SetMethod == null && !property.HasOtherMethods)
                 {
+                    removing(property);
                     type.Properties.Remove(property);
-                    removed.Add(property);
                 }
             }
             foreach (var @event in type.Events.ToList())
@@ -43,11 +41,10 @@ namespace Mono.Linker.Steps
                     @event.InvokeMethod = null;
                 if (@event.AddMethod == null && @event.RemoveMethod == null && @event.InvokeMethod == null && !@event.HasOtherMethods)
                 {
+                    removing(@event);
                     type.Events.Remove(@event);
-                    removed.Add(@event);
                 }
             }
-            return removed;
         }
     }
 

@@ -61,7 +61,7 @@ namespace Mono.Linker.Steps
                 return;
 
             Context.Tracer.Push(assembly);
-            if (GetAttribute(nav, "preserve") == "all" || !HasChildElements(nav))
+            if (string.Equals(GetAttribute(nav, "preserve"), "all", StringComparison.OrdinalIgnoreCase) || !HasChildElements(nav))
             {
                 foreach (var type in assembly.MainModule.GetTypes())
                     Roots.MarkAndPreserve(Context, type, TypePreserve.All);

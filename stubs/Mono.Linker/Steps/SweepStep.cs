@@ -47,6 +47,8 @@ namespace Mono.Linker.Steps
             foreach (var module in assembly.Modules)
             {
                 SweepCustomAttributes(module);
+                foreach (var type in module.GetTypes().Where(t => !Annotations.IsMarked(t) && t.Name != "<Module>").ToList())
+                    ElementRemoved(type);
                 SweepTypes(module.Types);
             }
         }
@@ -60,7 +62,6 @@ namespace Mono.Linker.Steps
                     SweepType(type);
                     continue;
                 }
-                ElementRemoved(type);
                 types.Remove(type);
             }
         }
@@ -106,8 +107,7 @@ namespace Mono.Linker.Steps
                 type.Methods.Remove(method);
             }
 
-            foreach (var member in CleanStep.RemoveOrphanedMembers(type))
-                ElementRemoved(member);
+            CleanStep.RemoveOrphanedMembers(type, ElementRemoved);
             foreach (var property in type.Properties)
                 SweepCustomAttributes(property);
             foreach (var @event in type.Events)

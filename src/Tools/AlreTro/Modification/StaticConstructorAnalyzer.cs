@@ -55,7 +55,7 @@ namespace AlreTro.Modification
             {
                 if (declaring.IsBeforeFieldInit)
                 {
-                    if (resolved.HasBody && resolved.Body.Instructions.Any(i => IsStaticFieldAccess(i) && SameType(((FieldReference)i.Operand).DeclaringType, declaring)))
+                    if (resolved.HasBody && resolved.Body.Instructions.Any(i => IsStaticFieldAccess(i) && ((FieldReference)i.Operand).DeclaringType.Resolve() == declaring))
                         yield return called.DeclaringType;
                 }
                 else if (resolved.IsStatic || resolved.IsConstructor || declaring.IsValueType)
