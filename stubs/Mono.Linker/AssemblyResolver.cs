@@ -19,7 +19,8 @@ namespace Mono.Linker
 
         public void CacheAssembly(AssemblyDefinition assembly)
         {
-            _assemblies[assembly.Name.Name] = assembly;
+            lock (_assemblies)
+                _assemblies[assembly.Name.Name] = assembly;
         }
 
         internal AssemblyDefinition GetCached(string name)
@@ -33,6 +34,12 @@ namespace Mono.Linker
         }
 
         public virtual AssemblyDefinition Resolve(AssemblyNameReference name, ReaderParameters parameters)
+        {
+            lock (_assemblies)
+                return ResolveUnderLock(name, parameters);
+        }
+
+        AssemblyDefinition ResolveUnderLock(AssemblyNameReference name, ReaderParameters parameters)
         {
             if (_assemblies.TryGetValue(name.Name, out var assembly))
                 return assembly;

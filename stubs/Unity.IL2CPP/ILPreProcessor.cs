@@ -55,7 +55,7 @@ namespace Unity.IL2CPP.ILPreProcessor
         public static bool DerivesFrom(TypeReference type, TypeReference baseType, bool checkInterfaces = true)
         {
             var target = baseType.Resolve();
-            for (var current = type.Resolve(); current != null; current = current.BaseType?.Resolve())
+            for (var current = type?.Resolve(); current != null; current = current.BaseType?.Resolve())
             {
                 if (current == target)
                     return true;

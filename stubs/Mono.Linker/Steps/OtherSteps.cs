@@ -57,6 +57,7 @@ namespace Mono.Linker.Steps
             {
                 var module = assembly.MainModule;
                 var target = Path.Combine(Context.OutputDirectory, Path.GetFileName(module.FileName ?? assembly.Name.Name + (module.Kind == ModuleKind.Dll ? ".dll" : ".exe")));
+                Context.LogMessage(MessageImportance.Low, $"Output action: {Annotations.GetAction(assembly),8} assembly: {assembly.Name.Name}");
                 switch (Annotations.GetAction(assembly))
                 {
                     case AssemblyAction.Link:
