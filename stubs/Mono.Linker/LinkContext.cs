@@ -55,7 +55,7 @@ namespace Mono.Linker
         public bool DeterministicOutput { get; set; }
         public bool EnableReducedTracing { get; set; }
         public CodeOptimizations DisabledOptimizations { get; set; }
-        public CodeOptimizations EnabledOptimizations { get; set; }
+        public CodeOptimizations EnabledOptimizations { get; set; } = CodeOptimizations.BeforeFieldInit | CodeOptimizations.UnusedFields;
         public HashSet<string> ExcludedFeatures { get; private set; }
 
         public bool IsOptimizationEnabled(CodeOptimizations optimization)

@@ -1,5 +1,6 @@
 // Stand-in for Mono.Linker (outside library): written from AlreTro's callers.
 using System.Collections.Generic;
+using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 
@@ -354,13 +355,15 @@ namespace Mono.Linker.Steps
                 MarkFields(type, true);
             else if (type.IsValueType || !type.IsAutoLayout)
                 MarkFields(type, false);
+            if (!_context.IsOptimizationEnabled(CodeOptimizations.UnusedFields))
+                MarkFields(type, true);
 
             if (type.BaseType != null && type.BaseType.FullName == "System.MulticastDelegate")
                 MarkMethods(type);
 
             foreach (var method in type.Methods)
             {
-                if (method.IsConstructor && method.IsStatic)
+                if (method.IsConstructor && method.IsStatic && !IsStaticConstructorOptional(type))
                     MarkMethod(method);
             }
 
@@ -410,6 +413,12 @@ namespace Mono.Linker.Steps
                 Annotations.Mark(exported);
                 MarkScope(facade.MainModule);
             }
+        }
+
+        // A beforefieldinit type runs its static constructor only before a static field is first used.
+        bool IsStaticConstructorOptional(TypeDefinition type)
+        {
+            return type.IsBeforeFieldInit && _context.IsOptimizationEnabled(CodeOptimizations.BeforeFieldInit);
         }
 
         void MarkDebuggerAttributeTargets(TypeDefinition type)
@@ -772,6 +781,8 @@ namespace Mono.Linker.Steps
             Annotations.Mark(field);
             _context.Tracer.AddDependency(field, true);
             MarkType(field.DeclaringType);
+            if (field.IsStatic && IsStaticConstructorOptional(field.DeclaringType))
+                MarkMethod(field.DeclaringType.Methods.FirstOrDefault(m => m.IsConstructor && m.IsStatic));
             MarkType(field.FieldType);
             MarkCustomAttributes(field);
             DoAdditionalFieldProcessing(field);

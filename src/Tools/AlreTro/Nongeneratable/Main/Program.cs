@@ -138,8 +138,8 @@ namespace AlreTro
             context.IgnoreUnresolved = LinkerOptions.SkipUnresolved;
             context.Resolver.IgnoreUnresolved = LinkerOptions.SkipUnresolved;
             context.KeepUsedAttributeTypesOnly = LinkerOptions.UsedAttrsOnly;
-            context.DisabledOptimizations = LinkerOptions.DisableOptimization;
-            context.EnabledOptimizations = LinkerOptions.EnableOptimization;
+            context.DisabledOptimizations |= LinkerOptions.DisableOptimization;
+            context.EnabledOptimizations |= LinkerOptions.EnableOptimization;
             context.EnableReducedTracing = LinkerOptions.ReducedTracing;
             foreach (var feature in LinkerOptions.DisablePreserveFeature ?? new List<string>())
                 context.ExcludedFeatures.Add(feature);
