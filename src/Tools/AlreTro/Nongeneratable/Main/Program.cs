@@ -169,8 +169,8 @@ namespace AlreTro
             if (LinkerOptions.IncludeUnityRootAssembly != null)
                 pipeline.AppendStep(new SetupAndRegisterUnityRootsSteps(LinkerOptions.IncludeUnityRootAssembly));
             pipeline.AppendStep(new LoadReferencesStep());
-            if (!string.IsNullOrEmpty(LinkerOptions.I18n) && LinkerOptions.I18n != "none")
-                pipeline.AppendStep(new LoadI18nAssemblies(LinkerOptions.I18n));
+            if (LinkerOptions.I18n != "none")
+                pipeline.AppendStep(new LoadI18nAssemblies(LinkerOptions.I18n ?? "all"));
             if (!LinkerOptions.DisableEmbeddedLinkXml)
                 pipeline.AppendStep(new UnityBlacklistStep());
             pipeline.AppendStep(new ResolveFromDescriptorDirectoriesStep());
