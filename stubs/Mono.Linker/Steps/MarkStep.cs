@@ -19,6 +19,7 @@ namespace Mono.Linker.Steps
         readonly List<ModuleDefinition> _markedModules = new List<ModuleDefinition>();
         readonly Dictionary<ModuleDefinition, bool> _referencesLinked = new Dictionary<ModuleDefinition, bool>();
         int _changes;
+        List<TypeDefinition> _typesWithInterfaces = new List<TypeDefinition>();
 
         protected LinkContext Context => _context;
 
@@ -35,6 +36,7 @@ namespace Mono.Linker.Steps
             _lateAttributes.Clear();
             _markedModules.Clear();
             _referencesLinked.Clear();
+            _typesWithInterfaces.Clear();
 
             foreach (var assembly in context.GetAssemblies())
                 Initialize(assembly);
@@ -50,6 +52,7 @@ namespace Mono.Linker.Steps
                 ProcessLateAttributes();
                 ProcessTopLevelAttributes();
                 ProcessReachedBodies();
+                MarkUsedInterfaceImplementations();
             }
             while (_methods.Count > 0 || changes != _changes);
         }
@@ -367,8 +370,8 @@ namespace Mono.Linker.Steps
                     MarkMethod(method);
             }
 
-            foreach (var iface in type.Interfaces)
-                MarkInterfaceImplementation(iface);
+            if (type.HasInterfaces)
+                _typesWithInterfaces.Add(type);
 
             switch (Annotations.GetPreserve(type))
             {
@@ -468,6 +471,25 @@ namespace Mono.Linker.Steps
                     MarkCustomAttributes(constraint);
                     MarkType(constraint.ConstraintType);
                 }
+            }
+        }
+
+        // An interface implementation stays when its interface is used, or when its type is not linked.
+        void MarkUsedInterfaceImplementations()
+        {
+            var types = _typesWithInterfaces;
+            _typesWithInterfaces = new List<TypeDefinition>();
+            foreach (var type in types)
+            {
+                var linked = Annotations.GetAction(type.Module.Assembly) == AssemblyAction.Link;
+                foreach (var iface in type.Interfaces)
+                {
+                    var definition = ResolveTypeDefinition(iface.InterfaceType);
+                    if (!linked || definition == null || Annotations.IsMarked(definition))
+                        MarkInterfaceImplementation(iface);
+                }
+                if (type.Interfaces.Any(i => !Annotations.IsMarked(i)))
+                    _typesWithInterfaces.Add(type);
             }
         }
 

@@ -7,4 +7,39 @@ namespace Cases
         {
         }
     }
+
+    // Kept only by the link.xml embedded in this assembly (Preserve.xml).
+    public class KeptByResource
+    {
+        public void Hello()
+        {
+        }
+    }
+
+    public class Calls
+    {
+        public static int Answer()
+        {
+            return 42;
+        }
+
+        public static int Call()
+        {
+            return Answer();
+        }
+    }
+
+    // Reader.Read's call to the getter can become a load of Getters' private backing field.
+    public class Getters
+    {
+        public int Value { get; } = 7;
+    }
+
+    public static class Reader
+    {
+        public static int Read(Getters getters)
+        {
+            return getters.Value;
+        }
+    }
 }

@@ -1,0 +1,66 @@
+using System.Linq;
+using Xunit;
+
+namespace AlreTro.Tests
+{
+    // The marking extensions' rules, through the program on tests/Inputs/Rules.
+    public class MarkingTests
+    {
+        [Fact]
+        public void SerializedTypesKeepTheirSerializableFields()
+        {
+            var members = RulesInput.Link("<type fullname=\"Rules.Mark.Serialized\" serialized=\"1\" preserve=\"nothing\"/>").Succeeded().Members("Rules.dll");
+            Assert.Contains("Rules.Mark.Serialized::Public", members);
+            Assert.Contains("Rules.Mark.Serialized::_tagged", members);
+            Assert.Contains("Rules.Mark.Serialized::.ctor", members);
+            Assert.DoesNotContain("Rules.Mark.Serialized::_plain", members);
+            Assert.DoesNotContain("Rules.Mark.Serialized::Static", members);
+        }
+
+        [Theory]
+        [InlineData("UltraConservative", true)]
+        [InlineData("LessConservative", false)]
+        public void MonoBehavioursKeepFieldsAndMethodsByStrategy(string strategy, bool emptyKept)
+        {
+            var members = RulesInput.Link("<type fullname=\"Rules.Mark.Script\" preserve=\"nothing\"/>", "--unity-root-strategy=" + strategy).Succeeded().Members("Rules.dll");
+            Assert.Contains("Rules.Mark.Script::_plain", members);
+            Assert.Contains("Rules.Mark.Script::Update", members);
+            Assert.Equal(emptyKept, members.Contains("Rules.Mark.Script::Empty"));
+        }
+
+        [Fact]
+        public void InterfaceImplementationsStayOnlyForUsedInterfaces()
+        {
+            var impl = RulesInput.Link("<type fullname=\"Rules.Mark.Entry\"><method name=\"Interfaces\"/></type>").Type("Rules.Mark.Impl");
+            Assert.Equal("Rules.Mark.IUsed", Assert.Single(impl.Interfaces).InterfaceType.FullName);
+        }
+
+        [Fact]
+        public void OverridesOnTypesNeverInstantiatedThrow()
+        {
+            var result = RulesInput.Link("<type fullname=\"Rules.Mark.Entry\"><method name=\"Overrides\"/></type>");
+            Assert.Equal("ret", result.Method("Rules.Mark.Made", "Virtual").Il());
+            Assert.Equal("ldstr newobj throw", result.Method("Rules.Mark.NeverMade", "Virtual").Il());
+            Assert.DoesNotContain(result.Type("Rules.Mark.NeverMade").Methods, m => m.IsConstructor);
+        }
+
+        [Fact]
+        public void StrippingControlsKeepRequiredMembersInterfacesAndAttributeUsages()
+        {
+            var controlled = RulesInput.Link("<type fullname=\"Rules.Mark.Entry\"><method name=\"Controls\"/></type>", "--used-attrs-only").Type("Rules.Mark.Controlled");
+            Assert.Contains(controlled.Methods, m => m.Name == "Required");
+            Assert.DoesNotContain(controlled.Methods, m => m.Name == "Dropped");
+            Assert.Equal("Rules.Mark.IRequired", Assert.Single(controlled.Interfaces).InterfaceType.FullName);
+            Assert.Equal("Rules.Mark.KeepUsagesAttribute", Assert.Single(controlled.CustomAttributes, a => a.AttributeType.Namespace == "Rules.Mark").AttributeType.FullName);
+        }
+
+        [Fact]
+        public void RequiredInterfaceMustBeImplemented()
+        {
+            var directory = RulesInput.Changed(module => module.GetType("Rules.Xml.Tame").CustomAttributes.Add(module.GetType("Rules.Mark.Controlled").CustomAttributes.First(a => a.AttributeType.Name == "RequiredInterfaceAttribute")));
+            var result = RulesInput.Link("<type fullname=\"Rules.Xml.Tame\"/>", "-d", directory);
+            Assert.NotEqual(0, result.ExitCode);
+            Assert.Contains("No interface of type `Rules.Mark.IRequired`", result.StdErr);
+        }
+    }
+}

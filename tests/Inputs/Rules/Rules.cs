@@ -1,0 +1,211 @@
+// Input assembly for AlreTro's rule tests: nothing here is rooted except what a test's link.xml names.
+using System;
+using UnityEngine;
+using UnityEngine.Scripting;
+
+namespace Rules.Xml
+{
+    public class Preserved
+    {
+        public int Field;
+
+        public void Method()
+        {
+        }
+    }
+
+    public class Overloads
+    {
+        public void Over(int i)
+        {
+        }
+
+        public void Over(string s)
+        {
+        }
+    }
+
+    public class WildA
+    {
+    }
+
+    public class WildB
+    {
+    }
+
+    public class Tame
+    {
+    }
+
+    public class Outer
+    {
+        public void Method()
+        {
+        }
+
+        public class Inner
+        {
+            public void Method()
+            {
+            }
+        }
+    }
+}
+
+namespace Rules.Mark
+{
+    public interface IUsed
+    {
+        void Do();
+    }
+
+    public interface IUnused
+    {
+    }
+
+    public interface IRequired
+    {
+    }
+
+    public class Impl : IUsed, IUnused
+    {
+        public void Do()
+        {
+        }
+    }
+
+    public abstract class Base
+    {
+        public abstract void Virtual();
+    }
+
+    public class Made : Base
+    {
+        public override void Virtual()
+        {
+        }
+    }
+
+    public class NeverMade : Base
+    {
+        public override void Virtual()
+        {
+        }
+
+        public static void Static()
+        {
+        }
+    }
+
+    [RequireAttributeUsages]
+    public class KeepUsagesAttribute : Attribute
+    {
+    }
+
+    public class PlainAttribute : Attribute
+    {
+    }
+
+    [RequiredInterface(typeof(IRequired)), KeepUsages, Plain]
+    public class Controlled : IRequired
+    {
+        [RequiredMember]
+        public void Required()
+        {
+        }
+
+        public void Dropped()
+        {
+        }
+    }
+
+    public class Serialized
+    {
+        public int Public;
+        [SerializeField] int _tagged;
+        int _plain;
+        public static int Static;
+    }
+
+    public class Script : MonoBehaviour
+    {
+        public int Public;
+        [SerializeField] int _tagged;
+        int _plain;
+
+        void Update()
+        {
+            Console.WriteLine();
+        }
+
+        void Empty()
+        {
+        }
+    }
+
+    public static class Entry
+    {
+        public static void Interfaces()
+        {
+            IUsed used = new Impl();
+            used.Do();
+        }
+
+        public static void Overrides()
+        {
+            Base made = new Made();
+            made.Virtual();
+            NeverMade.Static();
+        }
+
+        public static void Controls()
+        {
+            new Controlled();
+        }
+    }
+}
+
+namespace Rules.Modify
+{
+    public class Bodies
+    {
+        internal int _value;
+
+        public int Value => _value;
+
+        static int Five() => 5;
+
+        public static bool Compare()
+        {
+            int four = 4;
+            return four > 3;
+        }
+
+        public static int Inline() => Five();
+
+        public static int Branch(int value)
+        {
+            if (value > 3)
+                return 1;
+            return 2;
+        }
+
+        public static int Getter(Bodies bodies) => bodies.Value;
+
+        static void Nothing()
+        {
+        }
+
+        public static void EmptyFinally()
+        {
+            try
+            {
+                Console.WriteLine();
+            }
+            finally
+            {
+                Nothing();
+            }
+        }
+    }
+}
