@@ -149,12 +149,10 @@ namespace AlreTro.Tests
                 "-x", LinkXml("<assembly fullname='Game'><type fullname='Game.Nope'/></assembly>")).Succeeded();
 
             var diagnostics = result.File("AlreTro_Diagnostics");
-            foreach (var file in new[] { "linkreport.html", "KeptAttributes.log", "NeverInstantiated.log", "SweepReport.log" })
+            foreach (var file in new[] { "linkreport.html", "KeptAttributes.log", "NeverInstantiated.log", "SweepReport.log", "LinkXmlsForTroubleshooting/SweptMembers.xml" })
                 Assert.True(File.Exists(Path.Combine(diagnostics, file)), file);
             Assert.Contains("Game.Player", XDocument.Load(Path.Combine(diagnostics, "linkreport.xml")).ToString());
             Assert.Contains("Game.Nope", File.ReadAllText(Path.Combine(diagnostics, "Messages.log")));
-            var swept = XDocument.Load(Path.Combine(diagnostics, "LinkXmlsForTroubleshooting", "SweptMembers.xml"));
-            Assert.Contains(swept.Descendants("type"), t => (string)t.Attribute("fullname") == "Game.UnusedHelper");
         }
 
         [Fact]

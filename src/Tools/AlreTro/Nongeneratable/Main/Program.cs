@@ -266,7 +266,7 @@ namespace AlreTro
             if (executable == null)
                 throw new InvalidOperationException($"{tool} was not found: --enable-ildump needs Mono's tools (Debian package mono-utils)");
             var result = Shell.Execute(new Shell.ExecuteArgs { Executable = executable.ToString(), Arguments = $"\"{assembly}\"" }, null);
-            File.WriteAllText(destination, result.StdOut);
+            File.WriteAllText(destination, result.ExitCode == 0 ? result.StdOut : $"{tool} exited with {result.ExitCode}\n{result.StdErr}{result.StdOut}");
         }
 
         class ResolveFromDescriptorDirectoriesStep : IStep
