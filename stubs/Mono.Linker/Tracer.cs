@@ -11,7 +11,7 @@ namespace Mono.Linker
         protected readonly LinkContext context;
 
         readonly Stack<object> dependency_stack = new Stack<object>();
-        List<KeyValuePair<string, string>> edges;
+        HashSet<(string, string)> edges;
 
         public Tracer(LinkContext context)
         {
@@ -24,7 +24,7 @@ namespace Mono.Linker
         {
             if (DependenciesFileName == null)
                 DependenciesFileName = Path.Combine(context.OutputDirectory ?? ".", "linker-dependencies.xml.gz");
-            edges = new List<KeyValuePair<string, string>>();
+            edges = new HashSet<(string, string)>();
         }
 
         public void Finish()
@@ -41,8 +41,8 @@ namespace Mono.Linker
                 foreach (var edge in edges)
                 {
                     writer.WriteStartElement("edge");
-                    writer.WriteAttributeString("b", edge.Key);
-                    writer.WriteAttributeString("e", edge.Value);
+                    writer.WriteAttributeString("b", edge.Item1);
+                    writer.WriteAttributeString("e", edge.Item2);
                     writer.WriteEndElement();
                 }
                 writer.WriteEndElement();
@@ -73,7 +73,7 @@ namespace Mono.Linker
         {
             if (edges == null)
                 return;
-            edges.Add(new KeyValuePair<string, string>(b.ToString(), e.ToString()));
+            edges.Add((b.ToString(), e.ToString()));
         }
     }
 }
