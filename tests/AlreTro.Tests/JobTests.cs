@@ -40,6 +40,11 @@ namespace AlreTro.Tests
             Assert.DoesNotContain("Game.UnusedHelper", game);
             Assert.DoesNotContain("Game.UsedHelper::NeverCalled", game);
             Assert.Contains("UnityEngine.MonoBehaviour", result.Members("UnityEngine.CoreModule.dll"));
+            foreach (var module in Directory.GetFiles(result.Output, "*.dll").Select(f => result.Read(Path.GetFileName(f)).MainModule))
+            {
+                Assert.All(module.GetTypeReferences(), reference => Assert.NotNull(reference.Resolve()));
+                Assert.All(module.GetMemberReferences().Where(r => !(r.DeclaringType is ArrayType)), reference => Assert.NotNull(reference.Resolve()));
+            }
         }
 
         [Fact]

@@ -44,6 +44,24 @@ namespace AlreTro.Tests
         }
 
         [Fact]
+        public void PointerSizesAreFixedForTheArchitecture()
+        {
+            Assert.Equal("ldc.i4.4 ret", Rewrite("PointerSize", "--enable-feature-for-user=ArchitectureFixing", "--architecture=x86").Il());
+        }
+
+        [Fact]
+        public void BranchesToTheNextInstructionAreRemoved()
+        {
+            var directory = RulesInput.Changed(module =>
+            {
+                var body = module.GetType("Rules.Modify.Bodies").Methods.Single(m => m.Name == "Inline").Body;
+                body.GetILProcessor().InsertBefore(body.Instructions.Last(), Instruction.Create(OpCodes.Br_S, body.Instructions.Last()));
+            });
+
+            Assert.Equal("call ret", Rewrite("Inline", "--enable-feature-for-user=CleanupEmptyBranches", "-d", directory).Il());
+        }
+
+        [Fact]
         public void FeaturesForCoreLeaveUserAssembliesAlone()
         {
             Assert.Equal("call ret", Rewrite("Inline", "--enable-feature-for-core=Inlining").Il());

@@ -192,6 +192,8 @@ namespace Rules.Modify
 
         public static int Getter(Bodies bodies) => bodies.Value;
 
+        public static unsafe int PointerSize() => sizeof(IntPtr);
+
         static void Nothing()
         {
         }
