@@ -14,11 +14,6 @@ namespace Mono.Linker
         {
         }
 
-        public void PrependStep(IStep step)
-        {
-            _steps.Insert(_next, step);
-        }
-
         public void AppendStep(IStep step)
         {
             _steps.Add(step);
@@ -38,18 +33,6 @@ namespace Mono.Linker
             if (index < 0)
                 throw new InvalidOperationException($"No step of type {target} in the pipeline");
             Insert(index + 1, step);
-        }
-
-        public void RemoveStep(Type target)
-        {
-            var index = IndexOf(target, _next);
-            if (index >= 0)
-                _steps.RemoveAt(index);
-        }
-
-        public bool ContainsStep(Type target)
-        {
-            return IndexOf(target) >= 0;
         }
 
         public void Process(LinkContext context)

@@ -45,10 +45,5 @@ namespace AlreTro
         {
             _overridableWindowsRuntimeInterfaces.Add(type);
         }
-
-        public bool IsOverridableWindowsRuntimeInterface(TypeDefinition type)
-        {
-            return _overridableWindowsRuntimeInterfaces.Contains(type);
-        }
     }
 }

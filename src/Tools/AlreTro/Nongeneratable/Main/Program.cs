@@ -56,7 +56,7 @@ namespace AlreTro
 
             var output = context.OutputDirectory.ToNPath().EnsureDirectoryExists();
             if (LinkerOptions.EnablePause)
-                PauseUntilResumed(output);
+                PauseUntilResumed(context, output);
 
             if (LinkerOptions.EnableReport)
                 context.Tracer.Start(context.DiagnosticsOutputDirectory.EnsureDirectoryExists().Combine(ReportGenerationStep.CompressedReportFileName));
@@ -79,7 +79,7 @@ namespace AlreTro
                 TakeSnapshot(context);
 
             if (LinkerOptions.EnableExitPause)
-                PauseUntilResumed(output);
+                PauseUntilResumed(context, output);
         }
 
         static void SetupContext(LorvoMex context)
@@ -223,11 +223,11 @@ namespace AlreTro
             return pipeline;
         }
 
-        static void PauseUntilResumed(NPath output)
+        static void PauseUntilResumed(LorvoMex context, NPath output)
         {
             var file = output.Combine(PauseFileName);
             file.WriteAllText("Delete this file to resume AlreTro");
-            Console.WriteLine($"Paused until {file} is deleted");
+            context.LogMessage(MessageImportance.High, $"Paused until {file} is deleted");
             while (file.FileExists())
                 Thread.Sleep(200);
         }
