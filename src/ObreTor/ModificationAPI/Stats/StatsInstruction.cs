@@ -34,6 +34,9 @@ namespace AlreTro.Modification.Stats
                     return " (" + string.Join(", ", System.Array.ConvertAll(targets, FormatLabel)) + ")";
                 case string str:
                     return $" \"{str}\"";
+                case Mono.Cecil.MemberReference member when !(member is Mono.Cecil.TypeReference) && member.DeclaringType == null:
+                    // A member the sweep removed has no declaring type left to name
+                    return " " + member.Name;
                 default:
                     return " " + operand;
             }
