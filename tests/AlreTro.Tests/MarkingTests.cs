@@ -17,6 +17,19 @@ namespace AlreTro.Tests
             Assert.DoesNotContain("Rules.Mark.Serialized::Static", members);
         }
 
+        [Fact]
+        public void OptimizationsDropUnusedFieldsAndTheStaticConstructorTheyNeed()
+        {
+            const string lazy = "<type fullname=\"Rules.Optimize.Lazy\"><method name=\"Twice\"/></type>";
+            var optimized = RulesInput.Link(lazy).Succeeded().Members("Rules.dll");
+            Assert.DoesNotContain("Rules.Optimize.Lazy::.cctor", optimized);
+            Assert.DoesNotContain("Rules.Optimize.Lazy::Seed", optimized);
+
+            var kept = RulesInput.Link(lazy, "--disable-opt=BeforeFieldInit,UnusedFields").Succeeded().Members("Rules.dll");
+            Assert.Contains("Rules.Optimize.Lazy::.cctor", kept);
+            Assert.Contains("Rules.Optimize.Lazy::Unused", kept);
+        }
+
         [Theory]
         [InlineData("UltraConservative", true)]
         [InlineData("LessConservative", false)]

@@ -211,3 +211,14 @@ namespace Rules.Modify
         }
     }
 }
+
+namespace Rules.Optimize
+{
+    public static class Lazy
+    {
+        static readonly int Seed = Environment.TickCount;
+        public static int Unused;
+
+        public static int Twice(int value) => value * 2;
+    }
+}
