@@ -48,6 +48,15 @@ namespace AlreTro.Tests
         }
 
         [Fact]
+        public void Link_UnresolvedReferencesStopTheRunUnlessSkipped()
+        {
+            Assert.NotEqual(0, Linker.Run("-a", Linker.Game, "-d", Linker.MonoLib, "-l", "none").ExitCode);
+
+            var result = Linker.Run("-a", Linker.Game, "-d", Linker.MonoLib, "-l", "none", "--skip-unresolved").Succeeded();
+            Assert.Contains("Game.Player::Update", result.Members("Game.dll"));
+        }
+
+        [Fact]
         public void LinkXml_EmbeddedDescriptorsApplyAndAreStripped()
         {
             var root = LinkXml("<assembly fullname='Cases'><type fullname='Cases.Root'/></assembly>");
@@ -220,12 +229,16 @@ namespace AlreTro.Tests
         }
 
         [Fact]
-        public void Extending_CustomStepGetsItsParameterAndSilentPrintsNothing()
+        public void Extending_ApiInfoRootsACustomStepGetsItsParameterAndSilentPrintsNothing()
         {
-            var result = Linker.Link("-a", "Cases.dll", "-s", $"{typeof(WriteParameterStep).FullName},{typeof(JobTests).Assembly.Location}", "-m", "greeting=hello", "--silent").Succeeded();
+            var api = Path.Combine(Linker.NewDirectory(), "api.xml");
+            File.WriteAllText(api, "<assemblies><assembly name=\"Cases\"><namespaces><namespace name=\"Cases\"><classes><class name=\"Calls\"><methods><method name=\"Answer()\"/></methods></class></classes></namespace></namespaces></assembly></assemblies>");
+            var result = Linker.Link("-i", api, "-s", $"{typeof(WriteParameterStep).FullName},{typeof(JobTests).Assembly.Location}", "-m", "greeting=hello", "--silent").Succeeded();
 
             Assert.Equal("hello", File.ReadAllText(result.File("step.txt")));
             Assert.Equal("", result.StdOut);
+            Assert.Contains("Cases.Calls::Answer", result.Members("Cases.dll"));
+            Assert.DoesNotContain("Cases.Calls::Call", result.Members("Cases.dll"));
         }
     }
 

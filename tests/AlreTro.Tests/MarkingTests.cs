@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using Mono.Cecil;
 using Xunit;
 
 namespace AlreTro.Tests
@@ -15,6 +17,41 @@ namespace AlreTro.Tests
             Assert.Contains("Rules.Mark.Serialized::.ctor", members);
             Assert.DoesNotContain("Rules.Mark.Serialized::_plain", members);
             Assert.DoesNotContain("Rules.Mark.Serialized::Static", members);
+        }
+
+        [Fact]
+        public void UnresolvedMembersGetThrowingStubsWhenSkipped()
+        {
+            var directory = Linker.NewDirectory();
+            using (var core = AssemblyDefinition.ReadAssembly(Path.Combine(Linker.Engine, "UnityEngine.CoreModule.dll")))
+            {
+                var component = core.MainModule.GetType("UnityEngine.Component");
+                component.Methods.Remove(component.Methods.Single(m => m.Name == "GetComponent"));
+                core.Write(Path.Combine(directory, "UnityEngine.CoreModule.dll"));
+            }
+
+            var result = Linker.Link("--include-unity-root-assembly=Game.dll", "--unity-root-strategy=RootMonoBehaviours", "-d", directory, "--skip-unresolved").Succeeded();
+            var stub = result.Read("UnityEngine.CoreModule.dll").MainModule.GetType("UnityEngine.Component").Methods.Single(m => m.Name == "GetComponent");
+            Assert.Equal("ldstr newobj throw", stub.Il());
+        }
+
+        [Fact]
+        public void TestsOfTestAssembliesAreRoots()
+        {
+            var directory = Linker.NewDirectory();
+            using (var cases = AssemblyDefinition.ReadAssembly(Linker.Cases))
+            {
+                cases.MainModule.AssemblyReferences.Add(new AssemblyNameReference("nunit.framework", new System.Version(3, 0)));
+                cases.Write(Path.Combine(directory, "Cases.dll"));
+            }
+            var xml = Path.Combine(directory, "link.xml");
+            File.WriteAllText(xml, "<linker><assembly fullname=\"Cases\"><type fullname=\"Cases.Root\" preserve=\"nothing\"/></assembly></linker>");
+
+            var tests = Linker.Link("-x", xml, "-d", directory, "--skip-unresolved").Succeeded().Members("Cases.dll");
+            Assert.Contains("Cases.GameTests::Runs", tests);
+            Assert.Contains("Cases.GameTests::.ctor", tests);
+            Assert.DoesNotContain("Cases.GameTests::Helper", tests);
+            Assert.DoesNotContain("Cases.GameTests", Linker.Link("-x", xml, "--skip-unresolved").Succeeded().Members("Cases.dll"));
         }
 
         [Fact]

@@ -43,3 +43,26 @@ namespace Cases
         }
     }
 }
+
+namespace NUnit.Framework
+{
+    public class TestAttribute : System.Attribute
+    {
+    }
+}
+
+namespace Cases
+{
+    // Its [Test] method is a root when the assembly references nunit.framework.
+    public class GameTests
+    {
+        [NUnit.Framework.Test]
+        public void Runs()
+        {
+        }
+
+        public void Helper()
+        {
+        }
+    }
+}

@@ -21,7 +21,7 @@ namespace AlreTro.Steps.Marking {
         }
 
         private static bool ImplementsOrInheritsISubsystemOrISubsystemDescriptor(TypeDefinition type) {
-            if (type.BaseType == null) 
+            if (type?.BaseType == null) 
                 return false;
 
             if (ImplementsISubsystemOrISubsystemDescriptor(type))
