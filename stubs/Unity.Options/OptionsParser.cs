@@ -109,7 +109,7 @@ namespace Unity.Options
             if (type.IsArray)
             {
                 var element = type.GetElementType();
-                var values = ((IEnumerable)current ?? Array.Empty<object>()).Cast<object>().Concat(Parse(element, value, customParser)).ToArray();
+                var values = ((IEnumerable)current ?? Array.Empty<object>()).Cast<object>().Concat(Items(type, element, value).SelectMany(v => Parse(element, v, customParser))).ToArray();
                 var array = Array.CreateInstance(element, values.Length);
                 Array.Copy(values, array, values.Length);
                 return array;
@@ -118,7 +118,8 @@ namespace Unity.Options
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
             {
                 var list = (IList)(current ?? Activator.CreateInstance(type));
-                foreach (var item in Parse(type.GetGenericArguments()[0], value, customParser))
+                var element = type.GetGenericArguments()[0];
+                foreach (var item in Items(type, element, value).SelectMany(v => Parse(element, v, customParser)))
                     list.Add(item);
                 return list;
             }
@@ -129,8 +130,14 @@ namespace Unity.Options
             return Parse(type, value, customParser).Single();
         }
 
-        // Enum values may be comma separated (`--editor-settings-flag=AllowDebugging,Development`); strings and paths
-        // are taken whole, because values like `-p link,Foo` or `-s MyStep,MyAsm` hold commas.
+        // Lists of paths and List<string> take comma-separated values (`--disable-preserve-feature=com,etw`);
+        // a string[] value is taken whole, because values like `-p link,Foo` or `-s MyStep,MyAsm` hold commas.
+        static IEnumerable<string> Items(Type collection, Type element, string value)
+        {
+            return element == typeof(NPath) || element == typeof(string) && !collection.IsArray ? value.Split(',') : new[] { value };
+        }
+
+        // Enum values may be comma separated (`--editor-settings-flag=AllowDebugging,Development`).
         static IEnumerable<object> Parse(Type type, string value, CustomOptionParser customParser)
         {
             if (type.IsEnum)

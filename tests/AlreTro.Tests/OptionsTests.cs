@@ -29,6 +29,15 @@ namespace AlreTro.Tests
         }
 
         [Fact]
+        public void ListsTakeCommasButActionsAndStepsStayWhole()
+        {
+            Assert.True(Init("--disable-preserve-feature=com,etw --include-unity-root-assembly=A.dll,B.dll -p link,Foo.dll -p copy,Bar.dll"));
+            Assert.Equal(new[] { "com", "etw" }, LinkerOptions.DisablePreserveFeature);
+            Assert.Equal(new[] { "A.dll", "B.dll" }, LinkerOptions.IncludeUnityRootAssembly.Select(p => p.ToString()));
+            Assert.Equal(new[] { "link,Foo.dll", "copy,Bar.dll" }, LinkerOptions.AdditionalAction);
+        }
+
+        [Fact]
         public void EditorConservativeKeepsDebugMembersForDevelopmentBuilds()
         {
             Assert.True(Init("--use-editor-options --dotnetprofile=unityaot --dotnetruntime=mono --platform=Linux --editor-settings-flag=Development"));
