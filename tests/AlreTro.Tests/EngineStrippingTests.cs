@@ -28,6 +28,20 @@ namespace AlreTro.Tests
             Assert.Equal(modules, KeptModules("\"forceIncludeModules\":[]", "--engine-stripping-flag=" + flag));
         }
 
+        [Theory]
+        [InlineData("", "SimulateTouch() touchCount")]
+        [InlineData("--keep-overloads-of-required-by-native", "SimulateTouch() SimulateTouch(System.Int32) touchCount")]
+        [InlineData("--disable-required-by-native-for-fields-and-properties", "SimulateTouch()")]
+        public void RequiredByNativeMembersOfKeptModulesStay(string option, string kept)
+        {
+            var editorData = Path.Combine(Linker.NewDirectory(), "EditorToLinkerData.json");
+            File.WriteAllText(editorData, "{\"typesInScenes\":[],\"allNativeTypes\":[],\"forceIncludeModules\":[\"InputLegacy\"]}");
+            var args = new[] { "-a", Linker.Cases, "--enable-engine-module-stripping", "--engine-modules-asset-file", Path.Combine(Linker.Example, "modules.asset"), "--editor-data-file", editorData, option };
+            var input = Linker.Link(args.Where(a => a != "").ToArray()).Succeeded().Read("UnityEngine.InputLegacyModule.dll").MainModule.GetType("UnityEngine.Input");
+            var members = input.Methods.Where(m => !m.IsConstructor).Select(m => $"{m.Name}({string.Join(",", m.Parameters.Select(p => p.ParameterType.FullName))})").Concat(input.Fields.Select(f => f.Name));
+            Assert.Equal(kept, string.Join(" ", members));
+        }
+
         [Fact]
         public void ForcedModulesWinOverFlags()
         {

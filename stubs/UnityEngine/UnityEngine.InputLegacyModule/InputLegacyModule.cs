@@ -8,7 +8,14 @@ namespace UnityEngine
     public class Input
     {
         [RequiredByNativeCode]
+        static int touchCount;
+
+        [RequiredByNativeCode]
         static void SimulateTouch()
+        {
+        }
+
+        static void SimulateTouch(int count)
         {
         }
     }
