@@ -43,7 +43,7 @@ namespace AlreTro
             }
             catch (Exception e)
             {
-                Console.Error.WriteLine(Environment.GetEnvironmentVariable("DBG") != null ? e.ToString() : e.InnerException == null ? e.Message : $"{e.Message} ({e.InnerException.Message})");
+                Console.Error.WriteLine(e.InnerException == null ? e.Message : $"{e.Message} ({e.InnerException.Message})");
                 return 1;
             }
         }
