@@ -86,8 +86,6 @@ namespace AlreTro
         {
             context.LogMessages = true;
             context.OutputDirectory = (LinkerOptions.Out ?? "output".ToNPath()).ToString();
-            if (LinkerOptions.EnableReport)
-                context.DiagnosticsOutputDirectory.EnsureDirectoryExists();
             context.Logger = LinkerOptions.EnableReport ? new DiagnosticLogger(context) : new FilteredLogger(new[] { MessageImportance.High, MessageImportance.Normal });
 
             var searchDirectories = LinkerOptions.NoDefaultSearchDirs ? new List<NPath>() : new List<NPath> { ".".ToNPath(), "bin".ToNPath() };
