@@ -80,9 +80,11 @@ namespace AlreTro.Tests
         [Fact]
         public void StubbedMethodsThrowUnlessUsedWhenOnlyIfNotUsed()
         {
-            var result = RulesInput.Link("<type fullname=\"Rules.Mark.Entry\"><method name=\"Overrides\"/></type><type fullname=\"Rules.Mark.NeverMade\"><method name=\"Static\" stub=\"force\"/></type><type fullname=\"Rules.Mark.Made\"><method name=\"Virtual\" stub=\"ifnotused\"/></type>");
+            var result = RulesInput.Link("<type fullname=\"Rules.Mark.Entry\"><method name=\"Overrides\"/></type><type fullname=\"Rules.Mark.NeverMade\"><method name=\"Static\" stub=\"force\"/><method name=\"Unused\" stub=\"ifnotused\"/></type><type fullname=\"Rules.Mark.Made\"><method name=\"Virtual\" stub=\"ifnotused\"/></type>");
             Assert.Equal("ldstr newobj throw", result.Method("Rules.Mark.NeverMade", "Static").Il());
             Assert.Equal("ret", result.Method("Rules.Mark.Made", "Virtual").Il());
+            Assert.Null(result.Type("Rules.Mark.Heavy"));
+            Assert.DoesNotContain(result.Type("Rules.Mark.NeverMade").Methods, m => m.Name == "Unused");
         }
     }
 }

@@ -20,7 +20,7 @@ namespace AlreTro.Tests
         }
 
         [Fact]
-        public void UnresolvedMembersGetThrowingStubsWhenSkipped()
+        public void UnresolvedMembersStopTheLinkOrGetThrowingStubsWhenSkipped()
         {
             var directory = Linker.NewDirectory();
             using (var core = AssemblyDefinition.ReadAssembly(Path.Combine(Linker.Engine, "UnityEngine.CoreModule.dll")))
@@ -29,6 +29,10 @@ namespace AlreTro.Tests
                 component.Methods.Remove(component.Methods.Single(m => m.Name == "GetComponent"));
                 core.Write(Path.Combine(directory, "UnityEngine.CoreModule.dll"));
             }
+
+            var stopped = Linker.Link("--include-unity-root-assembly=Game.dll", "--unity-root-strategy=RootMonoBehaviours", "-d", directory);
+            Assert.NotEqual(0, stopped.ExitCode);
+            Assert.Contains("UnityEngine.Component::GetComponent", stopped.StdErr);
 
             var result = Linker.Link("--include-unity-root-assembly=Game.dll", "--unity-root-strategy=RootMonoBehaviours", "-d", directory, "--skip-unresolved").Succeeded();
             var stub = result.Read("UnityEngine.CoreModule.dll").MainModule.GetType("UnityEngine.Component").Methods.Single(m => m.Name == "GetComponent");

@@ -33,7 +33,7 @@ namespace AlreTro.Tests
             Assert.Contains("Total Type Removals = 14", rules);
             Assert.Contains("Nested = 1", rules);
             Assert.Contains("Interfaces = 2", rules);
-            Assert.Contains("Total Method Removals = 3", rules);
+            Assert.Contains("Total Method Removals = 4", rules);
             Assert.Contains("  - Rules.Xml.Outer/Inner", rules);
             Assert.Contains("    Rules.Mark.Controlled", rules);
             Assert.Contains("      - System.Void Dropped()", rules);

@@ -266,9 +266,11 @@ namespace Mono.Linker.Steps
             return _referencesLinked[module] = result;
         }
 
+        // The runtime creates the classes whose fields a descriptor preserves (System.RuntimeType, say) without a newobj.
         protected virtual bool AlwaysMarkTypeAsInstantiated(TypeDefinition type)
         {
-            return type.IsValueType;
+            var preserve = Annotations.GetPreserve(type);
+            return type.IsValueType || (!type.IsAbstract && (preserve == TypePreserve.Fields || preserve == TypePreserve.All));
         }
 
         protected virtual void DoAdditionalProcessing()
@@ -307,6 +309,13 @@ namespace Mono.Linker.Steps
         {
         }
 
+        // A reference that resolves to nothing stops the link, unless unresolved references are skipped.
+        void StopUnlessIgnored(MemberReference reference)
+        {
+            if (!_context.IgnoreUnresolved)
+                throw new ResolutionException(reference);
+        }
+
         protected TypeDefinition MarkType(TypeReference reference)
         {
             switch (reference)
@@ -334,6 +343,7 @@ namespace Mono.Linker.Steps
             if (type == null)
             {
                 HandleUnresolvedType(reference);
+                StopUnlessIgnored(reference);
                 return null;
             }
 
@@ -579,6 +589,7 @@ namespace Mono.Linker.Steps
             if (method == null)
             {
                 HandleUnresolvedMethod(reference);
+                StopUnlessIgnored(reference);
                 return null;
             }
 
@@ -653,6 +664,10 @@ namespace Mono.Linker.Steps
             foreach (var overridden in method.Overrides)
                 MarkMethod(overridden);
 
+            // Mono's runtime runs a String constructor as the CreateString method with the same parameters.
+            if (method.IsConstructor && method.DeclaringType.FullName == "System.String")
+                MarkMethodIfNotNull(method.DeclaringType.Methods.FirstOrDefault(m => m.Name == "CreateString" && ParameterTypes(m) == ParameterTypes(method)));
+
             var bases = Annotations.GetBaseMethods(method);
             if (bases != null)
             {
@@ -676,6 +691,11 @@ namespace Mono.Linker.Steps
 
             DoAdditionalMethodProcessing(method);
             _context.Tracer.Pop();
+        }
+
+        static string ParameterTypes(MethodDefinition method)
+        {
+            return string.Join(",", method.Parameters.Select(p => p.ParameterType.FullName));
         }
 
         bool IsBodyUnreachable(MethodDefinition method)
@@ -796,6 +816,8 @@ namespace Mono.Linker.Steps
             {
                 field = null;
             }
+            if (field == null)
+                StopUnlessIgnored(reference);
             if (field == null || !_handled.Add(field))
                 return;
 

@@ -94,6 +94,20 @@ namespace Rules.Mark
 
         public static void Static()
         {
+            Heavy.Compute();
+        }
+
+        public static void Unused()
+        {
+        }
+    }
+
+    // Used only by NeverMade.Static's own body.
+    public static class Heavy
+    {
+        public static string Compute()
+        {
+            return new string('x', 3);
         }
     }
 

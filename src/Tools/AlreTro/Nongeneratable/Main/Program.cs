@@ -182,10 +182,10 @@ namespace AlreTro
             pipeline.AppendStep(new UnityMarkStep());
             if (LinkerOptions.SkipUnresolved)
                 pipeline.AppendStep(new AddUnresolvedStubsStep());
+            pipeline.AppendStep(new StubifyStep());
             if (!LinkerOptions.NoSweep)
                 pipeline.AppendStep(new UnitySweepStep());
             pipeline.AppendStep(new UnityCodeRewriterStep());
-            pipeline.AppendStep(new StubifyStep());
             pipeline.AppendStep(new CleanStep());
             if (LinkerOptions.NewMvid)
                 pipeline.AppendStep(new RegenerateGuidStep());
