@@ -2,7 +2,9 @@
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Xml;
+using Mono.Cecil;
 
 namespace Mono.Linker
 {
@@ -22,8 +24,6 @@ namespace Mono.Linker
 
         public void Start()
         {
-            if (DependenciesFileName == null)
-                DependenciesFileName = Path.Combine(context.OutputDirectory ?? ".", "linker-dependencies.xml.gz");
             edges = new HashSet<(string, string)>();
         }
 
@@ -45,6 +45,15 @@ namespace Mono.Linker
                     writer.WriteAttributeString("e", edge.Item2);
                     writer.WriteEndElement();
                 }
+                foreach (var method in context.GetAssemblies().SelectMany(a => a.MainModule.GetTypes()).SelectMany(t => t.Methods))
+                {
+                    if (!method.HasBody || !context.Annotations.IsMarked(method) || IsLeftOut(method))
+                        continue;
+                    writer.WriteStartElement("size");
+                    writer.WriteAttributeString("node", method.ToString());
+                    writer.WriteAttributeString("code", method.Body.CodeSize.ToString());
+                    writer.WriteEndElement();
+                }
                 writer.WriteEndElement();
             }
             edges = null;
@@ -64,16 +73,23 @@ namespace Mono.Linker
 
         public void AddDependency(object o, bool marked = false)
         {
-            if (edges == null || dependency_stack.Count == 0 || (context.EnableReducedTracing && !marked))
+            if (edges == null || dependency_stack.Count == 0)
                 return;
             AddDirectDependency(dependency_stack.Peek(), o);
         }
 
         public void AddDirectDependency(object b, object e)
         {
-            if (edges == null)
+            if (edges == null || IsLeftOut(e))
                 return;
             edges.Add((b.ToString(), e.ToString()));
+        }
+
+        // Reduced tracing leaves out what lies in assemblies that are not linked.
+        bool IsLeftOut(object o)
+        {
+            var assembly = o as AssemblyDefinition ?? (o as ModuleDefinition)?.Assembly ?? (o as MemberReference)?.Module?.Assembly;
+            return context.EnableReducedTracing && assembly != null && context.Annotations.GetAction(assembly) != AssemblyAction.Link;
         }
     }
 }

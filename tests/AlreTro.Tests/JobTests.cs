@@ -177,8 +177,12 @@ namespace AlreTro.Tests
                 "--dump-dependencies", $"--dependencies-file={file}").Succeeded();
 
             using (var stream = new GZipStream(File.OpenRead(file), CompressionMode.Decompress))
-                Assert.Contains(XDocument.Load(stream).Root.Elements("edge"), e => (string)e.Attribute("b") == "System.Int32 Cases.Calls::Call()"
+            {
+                var graph = XDocument.Load(stream).Root;
+                Assert.Contains(graph.Elements("edge"), e => (string)e.Attribute("b") == "System.Int32 Cases.Calls::Call()"
                     && (string)e.Attribute("e") == "System.Int32 Cases.Calls::Answer()");
+                Assert.Contains(graph.Elements("size"), s => (string)s.Attribute("node") == "System.Int32 Cases.Calls::Answer()" && (string)s.Attribute("code") == "8");
+            }
         }
 
         [Fact]

@@ -59,16 +59,16 @@ namespace AlreTro.Tests
         }
 
         [Fact]
-        public void OptimizationsDropUnusedFieldsAndTheStaticConstructorTheyNeed()
+        public void EnableOptTurnsBackOnWhatDisableOptTurnedOff()
         {
             const string lazy = "<type fullname=\"Rules.Optimize.Lazy\"><method name=\"Twice\"/></type>";
-            var optimized = RulesInput.Link(lazy).Succeeded().Members("Rules.dll");
-            Assert.DoesNotContain("Rules.Optimize.Lazy::.cctor", optimized);
-            Assert.DoesNotContain("Rules.Optimize.Lazy::Seed", optimized);
-
             var kept = RulesInput.Link(lazy, "--disable-opt=BeforeFieldInit,UnusedFields").Succeeded().Members("Rules.dll");
             Assert.Contains("Rules.Optimize.Lazy::.cctor", kept);
             Assert.Contains("Rules.Optimize.Lazy::Unused", kept);
+
+            var optimized = RulesInput.Link(lazy, "--disable-opt=BeforeFieldInit,UnusedFields", "--enable-opt=BeforeFieldInit,UnusedFields").Succeeded().Members("Rules.dll");
+            Assert.DoesNotContain("Rules.Optimize.Lazy::.cctor", optimized);
+            Assert.DoesNotContain("Rules.Optimize.Lazy::Seed", optimized);
         }
 
         [Theory]

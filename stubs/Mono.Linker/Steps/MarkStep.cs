@@ -59,8 +59,11 @@ namespace Mono.Linker.Steps
 
         void Initialize(AssemblyDefinition assembly)
         {
-            if (_initialized.Add(assembly))
-                InitializeAssembly(assembly);
+            if (!_initialized.Add(assembly))
+                return;
+            _context.Tracer.Push(assembly);
+            InitializeAssembly(assembly);
+            _context.Tracer.Pop();
         }
 
         protected virtual void InitializeAssembly(AssemblyDefinition assembly)

@@ -58,16 +58,17 @@ namespace AlreTro
             if (LinkerOptions.EnablePause)
                 PauseUntilResumed(context, output);
 
+            var dependenciesFile = LinkerOptions.DependenciesFile?.ToNPath() ?? output.Combine("linker-dependencies.xml.gz");
             if (LinkerOptions.EnableReport)
                 context.Tracer.Start(context.DiagnosticsOutputDirectory.EnsureDirectoryExists().Combine(ReportGenerationStep.CompressedReportFileName));
             else if (LinkerOptions.DumpDependencies)
-                context.Tracer.Start((LinkerOptions.DependenciesFile ?? output.Combine("linker-dependencies.xml.gz").ToString()).ToNPath());
+                context.Tracer.Start(dependenciesFile);
 
             MiniProfiler.Enabled = LinkerOptions.EnableProfiling;
             context.Pipeline.Process(context);
 
-            if (LinkerOptions.EnableReport && LinkerOptions.DumpDependencies && LinkerOptions.DependenciesFile != null)
-                File.Copy(context.Tracer.DependenciesFileName, LinkerOptions.DependenciesFile, true);
+            if (LinkerOptions.EnableReport && LinkerOptions.DumpDependencies)
+                File.Copy(context.Tracer.DependenciesFileName, dependenciesFile, true);
 
             if (LinkerOptions.EnableProfiling)
             {
@@ -136,7 +137,7 @@ namespace AlreTro
             context.IgnoreUnresolved = LinkerOptions.SkipUnresolved;
             context.Resolver.IgnoreUnresolved = LinkerOptions.SkipUnresolved;
             context.KeepUsedAttributeTypesOnly = LinkerOptions.UsedAttrsOnly;
-            context.DisabledOptimizations |= LinkerOptions.DisableOptimization;
+            context.DisabledOptimizations |= LinkerOptions.DisableOptimization & ~LinkerOptions.EnableOptimization;
             context.EnabledOptimizations |= LinkerOptions.EnableOptimization;
             context.EnableReducedTracing = LinkerOptions.ReducedTracing;
             foreach (var feature in LinkerOptions.DisablePreserveFeature ?? new List<string>())
