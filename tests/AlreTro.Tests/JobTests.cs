@@ -167,6 +167,9 @@ namespace AlreTro.Tests
                 Assert.True(File.Exists(Path.Combine(diagnostics, file)), file);
             Assert.Contains("Game.Player", XDocument.Load(Path.Combine(diagnostics, "linkreport.xml")).ToString());
             Assert.Contains("Game.Nope", File.ReadAllText(Path.Combine(diagnostics, "Messages.log")));
+
+            Linker.Link("--include-unity-root-assembly=Game.dll", "--unity-root-strategy=RootMonoBehaviours", "--enable-report", "-o", result.Output).Succeeded();
+            Assert.DoesNotContain("Game.Nope", File.ReadAllText(Path.Combine(diagnostics, "Messages.log")));
         }
 
         [Fact]

@@ -76,6 +76,13 @@ namespace Mono.Linker.Steps
                             CopyFile(module.FileName + ".mdb", target + ".mdb");
                         }
                         break;
+                    case AssemblyAction.Delete:
+                        if (Path.GetFullPath(module.FileName) == Path.GetFullPath(target))
+                            break;
+                        File.Delete(target);
+                        File.Delete(Path.ChangeExtension(target, ".pdb"));
+                        File.Delete(target + ".mdb");
+                        break;
                 }
             }
         }

@@ -24,6 +24,10 @@ namespace Mono.Linker.Steps
                     SweepAssembly(assembly);
             }
 
+            foreach (var assembly in linked.Where(a => Annotations.GetAction(a) == AssemblyAction.Link))
+                SweepReferences(assembly);
+
+            // A facade stays while a kept assembly still references it once the references are swept.
             var kept = assemblies.Where(a => Annotations.GetAction(a) != AssemblyAction.Delete).ToList();
             foreach (var facade in linked.Where(IsFacade))
             {
@@ -31,9 +35,6 @@ namespace Mono.Linker.Steps
                     && !kept.Any(a => a != facade && a.MainModule.AssemblyReferences.Any(r => r.Name == facade.Name.Name)))
                     Annotations.SetAction(facade, AssemblyAction.Delete);
             }
-
-            foreach (var assembly in linked.Where(a => Annotations.GetAction(a) == AssemblyAction.Link))
-                SweepReferences(assembly);
         }
 
         static bool IsFacade(AssemblyDefinition assembly)

@@ -8,7 +8,7 @@ namespace AlreTro.Logging
     {
         readonly NPath _logFilePath;
 
-        public DiagnosticLogger(LorvoMex context) => _logFilePath = context.DiagnosticsOutputDirectory.EnsureDirectoryExists().Combine("Messages.log");
+        public DiagnosticLogger(LorvoMex context) => _logFilePath = context.DiagnosticsOutputDirectory.Combine("Messages.log");
 
         public override void LogMessage(MessageImportance importance, string message, object[] values)
         {

@@ -89,7 +89,7 @@ namespace AlreTro.Steps
 
         void WriteHumanReadableReportOnlyOutput(UnityEditorInternal.LinkerToEditorData.ReportData report)
         {
-	        var output = Context.DiagnosticsOutputDirectory.EnsureDirectoryExists().Combine(ReportOnlyDataFileNameHuman);
+	        var output = Context.DiagnosticsOutputDirectory.Combine(ReportOnlyDataFileNameHuman);
 	        using var writer = new StreamWriter(output);
 
 	        foreach (var module in report.modules)
@@ -105,7 +105,7 @@ namespace AlreTro.Steps
         
         void WriteHumanReadableReportOnlyOutputFull(UnityEditorInternal.LinkerToEditorData.ReportData report)
         {
-	        var output = Context.DiagnosticsOutputDirectory.EnsureDirectoryExists().Combine(ReportOnlyDataFileNameHumanFull);
+	        var output = Context.DiagnosticsOutputDirectory.Combine(ReportOnlyDataFileNameHumanFull);
 	        using var writer = new StreamWriter(output);
 
 	        foreach (var module in report.modules)

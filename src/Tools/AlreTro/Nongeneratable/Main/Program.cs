@@ -60,7 +60,7 @@ namespace AlreTro
 
             var dependenciesFile = LinkerOptions.DependenciesFile?.ToNPath() ?? output.Combine("linker-dependencies.xml.gz");
             if (LinkerOptions.EnableReport)
-                context.Tracer.Start(context.DiagnosticsOutputDirectory.EnsureDirectoryExists().Combine(ReportGenerationStep.CompressedReportFileName));
+                context.Tracer.Start(context.DiagnosticsOutputDirectory.Combine(ReportGenerationStep.CompressedReportFileName));
             else if (LinkerOptions.DumpDependencies)
                 context.Tracer.Start(dependenciesFile);
 
@@ -87,6 +87,8 @@ namespace AlreTro
         {
             context.LogMessages = true;
             context.OutputDirectory = (LinkerOptions.Out ?? "output".ToNPath()).ToString();
+            if (LinkerOptions.EnableReport)
+                context.DiagnosticsOutputDirectory.DeleteContents();
             context.Logger = LinkerOptions.EnableReport ? new DiagnosticLogger(context) : new FilteredLogger(new[] { MessageImportance.High, MessageImportance.Normal });
 
             var searchDirectories = LinkerOptions.NoDefaultSearchDirs ? new List<NPath>() : new List<NPath> { ".".ToNPath(), "bin".ToNPath() };
@@ -235,7 +237,10 @@ namespace AlreTro
         {
             context.SetupSnapshotOutput(LinkerOptions.SnapshotOut);
             var inputs = context.GetAssemblies().Select(a => a.MainModule.FileName)
-                .Concat((LinkerOptions.IncludeLinkXml ?? new List<NPath>()).Select(f => f.ToString()));
+                .Concat((LinkerOptions.IncludeLinkXml ?? new List<NPath>()).Select(f => f.ToString()))
+                .Concat(LinkerOptions.IncludeXApi ?? new string[0])
+                .Concat(context.GetLinkXmlFilesFromDescriptorDirectory().Select(f => f.ToString()))
+                .Concat(new string[] { LinkerOptions.EngineModulesAssetFile, LinkerOptions.EditorDataFile });
             var inputDirectory = context.SnapshotRunInputDirectory.EnsureDirectoryExists();
             foreach (var file in inputs.Where(File.Exists))
                 File.Copy(file, inputDirectory.Combine(Path.GetFileName(file)), true);
