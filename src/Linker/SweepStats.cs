@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Mono.Cecil;
+using Unity.IL2CPP.Common;
 
 namespace AlreTro.Diagnostic
 {
@@ -60,7 +61,7 @@ namespace AlreTro.Diagnostic
 				}
 				if (type.HasGenericParameters)
 					TypeRemovalCounterWithGenerics++;
-				if (IsAttribute(type))
+				if (type.IsAttribute())
 					TypeRemovalCounterAttributes++;
 			}
 
@@ -118,16 +119,6 @@ namespace AlreTro.Diagnostic
 				if (!_modifiedTypes.TryGetValue(type.FullName, out modifiedType))
 					_modifiedTypes[type.FullName] = modifiedType = new ModifiedType(type.FullName);
 				return modifiedType;
-			}
-
-			static bool IsAttribute(TypeDefinition type)
-			{
-				for (var baseType = type.BaseType; baseType != null; baseType = baseType.Resolve()?.BaseType)
-				{
-					if (baseType.FullName == "System.Attribute")
-						return true;
-				}
-				return false;
 			}
 		}
 

@@ -344,7 +344,7 @@ namespace AlreTro.Modification
             // Removing a single instruction is much easier
             if (range.IsSingle)
             {
-                Remove(range.Start, newBranchTarget);
+                Remove(range.Start, default(Instruction));
             }
             else
             {

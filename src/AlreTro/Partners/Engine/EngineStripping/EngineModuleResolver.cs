@@ -66,7 +66,7 @@ namespace AlreTro.EngineStripping
                     }
                 }
 
-                foreach (var hardcodedDependency in CustomHardcodedDependenciesFor(context, x, rawModuleAssemblies))
+                foreach (var hardcodedDependency in CustomHardcodedDependenciesFor(x, rawModuleAssemblies))
                 {
                     if (dependencies.ContainsKey(hardcodedDependency.Name))
                         continue;
@@ -128,7 +128,7 @@ namespace AlreTro.EngineStripping
             return all;
         }
 
-        static IEnumerable<AssemblyNameReference> CustomHardcodedDependenciesFor(LorvoMex context, AssemblyDefinition module, Dictionary<string, AssemblyDefinition> allKnownModules)
+        static IEnumerable<AssemblyNameReference> CustomHardcodedDependenciesFor(AssemblyDefinition module, Dictionary<string, AssemblyDefinition> allKnownModules)
         {
             string moduleName = module.Name.Name;
             switch (moduleName)
@@ -136,7 +136,7 @@ namespace AlreTro.EngineStripping
                 case "UnityEngine.UnityAnalyticsModule":
                 {
                     AssemblyDefinition findResult;
-                    if (context.EngineStrippingFlags.Contains(EngineStrippingFlags.EnableAnalytics) || context.EngineStrippingFlags.Contains(EngineStrippingFlags.EnablePerformanceReporting))
+                    if (LinkerOptions.EngineStrippingFlag != null && (LinkerOptions.EngineStrippingFlag.Contains(EngineStrippingFlags.EnableAnalytics) || LinkerOptions.EngineStrippingFlag.Contains(EngineStrippingFlags.EnablePerformanceReporting)))
                     {
                         if (allKnownModules.TryGetValue("UnityEngine.PerformanceReportingModule", out findResult))
                             yield return findResult.Name;

@@ -137,7 +137,6 @@ namespace AlreTro
             context.KeepMembersForDebugger = LinkerOptions.KeepDebugMembers;
             context.StripResources = !LinkerOptions.DisableStripResources;
             context.IgnoreUnresolved = LinkerOptions.SkipUnresolved;
-            context.Resolver.IgnoreUnresolved = LinkerOptions.SkipUnresolved;
             context.KeepUsedAttributeTypesOnly = LinkerOptions.UsedAttrsOnly;
             context.DisabledOptimizations |= LinkerOptions.DisableOptimization & ~LinkerOptions.EnableOptimization;
             context.EnabledOptimizations |= LinkerOptions.EnableOptimization;
