@@ -39,14 +39,7 @@ namespace NiceIO
 
         public bool DirectoryExists() => Directory.Exists(_path);
 
-        public bool Exists() => FileExists() || DirectoryExists();
-
-        public IEnumerable<NPath> Files(string filter, bool recursive = false)
-        {
-            return Directory.GetFiles(_path, filter, recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly).Select(f => new NPath(f));
-        }
-
-        public IEnumerable<NPath> Files(bool recursive = false) => Files("*", recursive);
+        public IEnumerable<NPath> Files(string filter) => Directory.GetFiles(_path, filter).Select(f => new NPath(f));
 
         public NPath EnsureDirectoryExists(string append = "")
         {
@@ -64,31 +57,6 @@ namespace NiceIO
             foreach (var sub in dir.GetDirectories())
                 sub.Delete(true);
             return this;
-        }
-
-        public void Delete()
-        {
-            if (DirectoryExists())
-                Directory.Delete(_path, true);
-            else
-                File.Delete(_path);
-        }
-
-        public NPath Copy(string destination)
-        {
-            var dest = new NPath(destination);
-            if (DirectoryExists())
-            {
-                dest.EnsureDirectoryExists();
-                foreach (var entry in Directory.GetFileSystemEntries(_path))
-                    new NPath(entry).Copy(dest.Combine(Path.GetFileName(entry)));
-            }
-            else
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dest)));
-                File.Copy(_path, dest, true);
-            }
-            return dest;
         }
 
         public string ReadAllText() => File.ReadAllText(_path);

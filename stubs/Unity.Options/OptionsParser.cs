@@ -19,7 +19,7 @@ namespace Unity.Options
 
         public static void DisplayHelp(Assembly assembly, bool includeReferencedAssemblies)
         {
-            foreach (var field in OptionFields(assembly, includeReferencedAssemblies).Where(f => !f.IsDefined(typeof(HideFromHelpAttribute))))
+            foreach (var field in OptionFields(assembly).Where(f => !f.IsDefined(typeof(HideFromHelpAttribute))))
             {
                 var names = new[] { NameFor(field.Name) }.Concat(field.GetCustomAttributes<OptionAliasAttribute>().Select(a => NameFor(a.Alias)));
                 var value = field.FieldType == typeof(bool) ? "" : " <value>";
@@ -33,7 +33,7 @@ namespace Unity.Options
         public static IEnumerable<string> Prepare(string[] args, Assembly assembly, bool includeReferencedAssemblies, CustomOptionParser customParser)
         {
             var options = new Dictionary<string, FieldInfo>();
-            foreach (var field in OptionFields(assembly, includeReferencedAssemblies))
+            foreach (var field in OptionFields(assembly))
             {
                 options[Kebab(field.Name)] = field;
                 foreach (var alias in field.GetCustomAttributes<OptionAliasAttribute>())
@@ -78,13 +78,9 @@ namespace Unity.Options
             return NameFor(field.Name);
         }
 
-        static IEnumerable<FieldInfo> OptionFields(Assembly assembly, bool includeReferencedAssemblies)
+        static IEnumerable<FieldInfo> OptionFields(Assembly assembly)
         {
-            var assemblies = new[] { assembly };
-            if (includeReferencedAssemblies)
-                assemblies = assemblies.Concat(assembly.GetReferencedAssemblies().Select(Assembly.Load)).ToArray();
-
-            return assemblies.SelectMany(a => a.GetTypes())
+            return assembly.GetTypes()
                 .Where(t => t.IsDefined(typeof(ProgramOptionsAttribute)))
                 .SelectMany(t => t.GetFields(BindingFlags.Public | BindingFlags.Static));
         }

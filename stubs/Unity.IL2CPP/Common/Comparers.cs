@@ -7,8 +7,7 @@ namespace Unity.IL2CPP.Common
 {
     public enum TypeComparisonMode
     {
-        Exact,
-        SignatureOnly
+        Exact
     }
 
     public class TypeReferenceEqualityComparer : IEqualityComparer<TypeReference>
@@ -28,7 +27,7 @@ namespace Unity.IL2CPP.Common
             }
         }
 
-        public static bool AreEqual(TypeReference a, TypeReference b, TypeComparisonMode mode = TypeComparisonMode.Exact)
+        public static bool AreEqual(TypeReference a, TypeReference b)
         {
             if (ReferenceEquals(a, b))
                 return true;
@@ -38,25 +37,25 @@ namespace Unity.IL2CPP.Common
             switch (a)
             {
                 case GenericParameter pa:
-                    return b is GenericParameter pb && pa.Position == pb.Position && (mode != TypeComparisonMode.Exact || pa.Type == pb.Type);
+                    return b is GenericParameter pb && pa.Position == pb.Position && pa.Type == pb.Type;
                 case GenericInstanceType ia:
-                    return b is GenericInstanceType ib && AreEqual(ia.ElementType, ib.ElementType, mode) && AreEqual(ia.GenericArguments, ib.GenericArguments, mode);
+                    return b is GenericInstanceType ib && AreEqual(ia.ElementType, ib.ElementType) && AreEqual(ia.GenericArguments, ib.GenericArguments);
                 case ArrayType aa:
-                    return b is ArrayType ab && aa.Rank == ab.Rank && AreEqual(aa.ElementType, ab.ElementType, mode);
+                    return b is ArrayType ab && aa.Rank == ab.Rank && AreEqual(aa.ElementType, ab.ElementType);
                 case IModifierType ma:
-                    return a.GetType() == b.GetType() && AreEqual(ma.ModifierType, ((IModifierType)b).ModifierType, mode) && AreEqual(ma.ElementType, ((IModifierType)b).ElementType, mode);
+                    return a.GetType() == b.GetType() && AreEqual(ma.ModifierType, ((IModifierType)b).ModifierType) && AreEqual(ma.ElementType, ((IModifierType)b).ElementType);
                 case FunctionPointerType _:
                     return b is FunctionPointerType && a.FullName == b.FullName;
                 case TypeSpecification sa:
-                    return a.GetType() == b.GetType() && AreEqual(sa.ElementType, ((TypeSpecification)b).ElementType, mode);
+                    return a.GetType() == b.GetType() && AreEqual(sa.ElementType, ((TypeSpecification)b).ElementType);
                 default:
                     return !(b is TypeSpecification || b is GenericParameter) && a.FullName == b.FullName;
             }
         }
 
-        internal static bool AreEqual(IList<TypeReference> a, IList<TypeReference> b, TypeComparisonMode mode)
+        internal static bool AreEqual(IList<TypeReference> a, IList<TypeReference> b)
         {
-            return a.Count == b.Count && a.Zip(b, (x, y) => AreEqual(x, y, mode)).All(equal => equal);
+            return a.Count == b.Count && a.Zip(b, (x, y) => AreEqual(x, y)).All(equal => equal);
         }
     }
 
@@ -73,25 +72,25 @@ namespace Unity.IL2CPP.Common
             if (x == null || y == null || !AreSignaturesEqual(x, y) || !TypeReferenceEqualityComparer.AreEqual(x.DeclaringType, y.DeclaringType))
                 return false;
             if (x is GenericInstanceMethod gx)
-                return y is GenericInstanceMethod gy && TypeReferenceEqualityComparer.AreEqual(gx.GenericArguments, gy.GenericArguments, TypeComparisonMode.Exact);
+                return y is GenericInstanceMethod gy && TypeReferenceEqualityComparer.AreEqual(gx.GenericArguments, gy.GenericArguments);
             return !(y is GenericInstanceMethod);
         }
 
         public static bool AreSignaturesEqual(MethodReference x, MethodReference y, TypeComparisonMode mode = TypeComparisonMode.Exact)
         {
-            return x.Name == y.Name && x.HasThis == y.HasThis && VirtualMethodResolution.SignaturesMatch(x, y, mode);
+            return x.Name == y.Name && x.HasThis == y.HasThis && VirtualMethodResolution.SignaturesMatch(x, y);
         }
     }
 
     public static class VirtualMethodResolution
     {
-        public static bool MethodSignaturesMatchIgnoreStaticness(MethodReference a, MethodReference b) => SignaturesMatch(a, b, TypeComparisonMode.Exact);
+        public static bool MethodSignaturesMatchIgnoreStaticness(MethodReference a, MethodReference b) => SignaturesMatch(a, b);
 
-        internal static bool SignaturesMatch(MethodReference a, MethodReference b, TypeComparisonMode mode)
+        internal static bool SignaturesMatch(MethodReference a, MethodReference b)
         {
             return a.GenericParameters.Count == b.GenericParameters.Count
-                && TypeReferenceEqualityComparer.AreEqual(a.ReturnType, b.ReturnType, mode)
-                && TypeReferenceEqualityComparer.AreEqual(a.Parameters.Select(p => p.ParameterType).ToList(), b.Parameters.Select(p => p.ParameterType).ToList(), mode);
+                && TypeReferenceEqualityComparer.AreEqual(a.ReturnType, b.ReturnType)
+                && TypeReferenceEqualityComparer.AreEqual(a.Parameters.Select(p => p.ParameterType).ToList(), b.Parameters.Select(p => p.ParameterType).ToList());
         }
     }
 

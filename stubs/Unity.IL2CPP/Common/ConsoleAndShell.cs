@@ -43,9 +43,6 @@ namespace Unity.IL2CPP.Common
                 var stdErr = process.StandardError.ReadToEndAsync();
                 var stdOut = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                if (outputReceived != null)
-                    foreach (var line in stdOut.Split('\n'))
-                        outputReceived(line);
                 return new ExecuteResult { ExitCode = process.ExitCode, StdOut = stdOut, StdErr = stdErr.Result };
             }
         }
