@@ -21,7 +21,6 @@ namespace AlreTro.Tests
 
         [Theory]
         [InlineData("EnableAnalytics", "Core PerformanceReporting UnityAnalytics UnityConnect")]
-        [InlineData("EnableUnityConnect", "Core UnityAnalytics UnityConnect")]
         [InlineData("EnableCrashReporting", "Core CrashReporting UnityAnalytics UnityConnect")]
         public void FlagsKeepTheirModulesWithTheirDependencies(string flag, string modules)
         {

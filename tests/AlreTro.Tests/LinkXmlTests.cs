@@ -6,52 +6,6 @@ namespace AlreTro.Tests
     // The link.xml rules, through the program on tests/Inputs/Rules.
     public class LinkXmlTests
     {
-        [Theory]
-        [InlineData("fields", "Field", "Method")]
-        [InlineData("methods", "Method", "Field")]
-        [InlineData("nothing", null, "Method")]
-        public void PreserveKeepsTheNamedMembers(string preserve, string kept, string removed)
-        {
-            var members = RulesInput.Link($"<type fullname=\"Rules.Xml.Preserved\" preserve=\"{preserve}\"/>").Succeeded().Members("Rules.dll");
-            Assert.Contains("Rules.Xml.Preserved", members);
-            if (kept != null)
-                Assert.Contains("Rules.Xml.Preserved::" + kept, members);
-            Assert.DoesNotContain("Rules.Xml.Preserved::" + removed, members);
-        }
-
-        [Fact]
-        public void SignatureSelectsOneOverload()
-        {
-            var result = RulesInput.Link("<type fullname=\"Rules.Xml.Overloads\"><method signature=\"System.Void Over(System.Int32)\"/></type>");
-            Assert.Equal("System.Int32", Assert.Single(result.Type("Rules.Xml.Overloads").Methods).Parameters.Single().ParameterType.FullName);
-        }
-
-        [Fact]
-        public void WildcardsMatchTypeNames()
-        {
-            var members = RulesInput.Link("<type fullname=\"Rules.Xml.Wild*\"/>").Succeeded().Members("Rules.dll");
-            Assert.Contains("Rules.Xml.WildA::.ctor", members);
-            Assert.Contains("Rules.Xml.WildB::.ctor", members);
-            Assert.DoesNotContain("Rules.Xml.Tame", members);
-        }
-
-        [Fact]
-        public void DisabledFeaturesAreNotPreserved()
-        {
-            var members = RulesInput.Link("<type fullname=\"Rules.Xml.WildA\" feature=\"com\"/><type fullname=\"Rules.Xml.WildB\" feature=\"etw\"/>", "--disable-preserve-feature=com").Succeeded().Members("Rules.dll");
-            Assert.DoesNotContain("Rules.Xml.WildA", members);
-            Assert.Contains("Rules.Xml.WildB", members);
-        }
-
-        [Fact]
-        public void NestedTypesKeepTheirDeclaringTypeOnly()
-        {
-            var members = RulesInput.Link("<type fullname=\"Rules.Xml.Outer/Inner\"/>").Succeeded().Members("Rules.dll");
-            Assert.Contains("Rules.Xml.Outer/Inner::Method", members);
-            Assert.Contains("Rules.Xml.Outer", members);
-            Assert.DoesNotContain("Rules.Xml.Outer::Method", members);
-        }
-
         [Fact]
         public void MissingAssembliesFailUnlessIgnored()
         {

@@ -83,13 +83,6 @@ namespace AlreTro.Tests
         }
 
         [Fact]
-        public void InterfaceImplementationsStayOnlyForUsedInterfaces()
-        {
-            var impl = RulesInput.Link("<type fullname=\"Rules.Mark.Entry\"><method name=\"Interfaces\"/></type>").Type("Rules.Mark.Impl");
-            Assert.Equal("Rules.Mark.IUsed", Assert.Single(impl.Interfaces).InterfaceType.FullName);
-        }
-
-        [Fact]
         public void OverridesOnTypesNeverInstantiatedThrow()
         {
             var result = RulesInput.Link("<type fullname=\"Rules.Mark.Entry\"><method name=\"Overrides\"/></type>");

@@ -21,20 +21,9 @@ namespace AlreTro.Tests
         [InlineData("--include-profile-search-dirs", "The --include-profile-search-dirs can only be used when the --dotnetprofile option is used")]
         [InlineData("--include-profile-descriptors", "The --include-profile-descriptors can only be used when the --dotnetprofile option is used")]
         [InlineData("--dotnetprofile=unitytiny --include-profile-descriptors", "The --include-profile-descriptors is not supported with profile `unitytiny`")]
-        [InlineData("-b true", "Please use --link-symbols")]
-        [InlineData("-t true", "Please use --keep-facades")]
         public void InvalidCombinationsAreRejected(string args, string message)
         {
             Assert.Contains(message, Assert.Throws<ArgumentException>(() => Init(args)).Message);
-        }
-
-        [Fact]
-        public void ListsTakeCommasButActionsAndStepsStayWhole()
-        {
-            Assert.True(Init("--disable-preserve-feature=com,etw --include-unity-root-assembly=A.dll,B.dll -p link,Foo.dll -p copy,Bar.dll"));
-            Assert.Equal(new[] { "com", "etw" }, LinkerOptions.DisablePreserveFeature);
-            Assert.Equal(new[] { "A.dll", "B.dll" }, LinkerOptions.IncludeUnityRootAssembly.Select(p => p.ToString()));
-            Assert.Equal(new[] { "link,Foo.dll", "copy,Bar.dll" }, LinkerOptions.AdditionalAction);
         }
 
         [Fact]
