@@ -344,7 +344,7 @@ namespace AlreTro.Modification
             // Removing a single instruction is much easier
             if (range.IsSingle)
             {
-                Remove(range.Start, default(Instruction));
+                Remove(range.Start, newBranchTarget);
             }
             else
             {
@@ -548,7 +548,7 @@ namespace AlreTro.Modification
         {
             // Check if we're conditional branching to the next instruction after this range, if so we can negate that condition to branch to the new target (if there is one)
             // BEQ -> BNE  etc
-            if (endOfRemoveRange.IsConditionalBranch())
+            if (endOfRemoveRange.IsUnconditionalBranch())
             {
                 return Processor.Body.BranchesTo(endOfRemoveRange.Next)
                     .Where(ins => ins.IsConditionalBranch() && ins.Next == startOfRemoveRange && ins.Operand == endOfRemoveRange.Next).ToArray();

@@ -33,6 +33,14 @@ namespace AlreTro.Tests
         }
 
         [Fact]
+        public void ElementLoadsPushTheElementType()
+        {
+            var method = Edit("Element");
+            var call = method.Method.Body.Instructions.Single(i => i.OpCode.Code == Code.Callvirt);
+            Assert.Equal("Rules.Modify.Bodies", method.Inspector.StackEvaluator.EvaluateForCall(call).Inspections.ThisType.FullName);
+        }
+
+        [Fact]
         public void RemovedBranchTargetsMoveToTheNextInstruction()
         {
             var method = Edit("Branch");
@@ -45,6 +53,38 @@ namespace AlreTro.Tests
             }
             Assert.Same(next, Branch(method).Operand);
             Assert.DoesNotContain(target, method.Method.Body.Instructions);
+        }
+
+        [Fact]
+        public void RemovedBranchTargetsMoveToTheGivenTarget()
+        {
+            var method = Edit("Branch");
+            var target = (Instruction)Branch(method).Operand;
+            var given = method.Method.Body.Instructions.Single(i => i.OpCode.Code == Code.Ldc_I4_1);
+            using (var edit = method.Edit())
+            {
+                edit.RemoveRange(target, target, given);
+                Assert.Equal(PassResult.PerformedChanges, edit.Apply());
+            }
+            Assert.Same(given, Branch(method).Operand);
+        }
+
+        [Fact]
+        public void RemovingAJumpThatABranchSkipsFlipsTheBranch()
+        {
+            // ble.s over `br IL_0006` to the next instruction: removing the br must send the other case to IL_0006
+            var method = Edit("Branch");
+            var branch = Branch(method);
+            var jump = Instruction.Create(OpCodes.Br, (Instruction)branch.Operand);
+            method.Method.Body.GetILProcessor().InsertAfter(branch, jump);
+            branch.Operand = jump.Next;
+            using (var edit = method.Edit())
+            {
+                edit.Remove(jump);
+                Assert.Equal(PassResult.PerformedChanges, edit.Apply());
+            }
+            Assert.Equal(Code.Bgt_S, branch.OpCode.Code);
+            Assert.Equal(Code.Ldc_I4_2, ((Instruction)branch.Operand).OpCode.Code);
         }
 
         [Fact]
