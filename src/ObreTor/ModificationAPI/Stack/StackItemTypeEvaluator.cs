@@ -123,7 +123,10 @@ namespace AlreTro.Modification.Stack
                 return stackItem.Body.Method.Module.TypeSystem.String;
 
             if (instruction.IsLoadElement())
-                return AttemptToFigureOutType(stackItem.Loads[0]);
+            {
+                var array = AttemptToFigureOutType(stackItem.Loads[0]);
+                return array is ArrayType arrayType ? arrayType.ElementType : array;
+            }
 
             return null;
         }
