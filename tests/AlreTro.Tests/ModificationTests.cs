@@ -35,6 +35,8 @@ namespace AlreTro.Tests
         public void DeterminableCallsAreInlined()
         {
             Assert.Equal("ldc.i4.5 ret", Rewrite("Inline", "--enable-feature-for-user=Inlining").Il());
+            // Counter's initializer is triggered before the call on one path only, so the call stays
+            Assert.EndsWith("call ret", Rewrite("Guarded", "--enable-feature-for-user=Inlining").Il());
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace AlreTro.Tests
         public void SweepReportCountsAndListsTheRemovals()
         {
             var rules = Section("SweepReport.log");
-            Assert.Contains("Total Type Removals = 14", rules);
+            Assert.Contains("Total Type Removals = 15", rules);
             Assert.Contains("Nested = 1", rules);
             Assert.Contains("Interfaces = 2", rules);
             Assert.Contains("Total Method Removals = 4", rules);

@@ -206,6 +206,16 @@ namespace Rules.Modify
 
         public static int Getter(Bodies bodies) => bodies.Value;
 
+        public static int Element(Bodies[] all) => all[0].Value;
+
+        // Counter's initializer runs here only when `first` is true, or at the call
+        public static int Guarded(bool first)
+        {
+            if (first)
+                Counter.Count++;
+            return Counter.Five();
+        }
+
         public static unsafe int PointerSize() => sizeof(IntPtr);
 
         static void Nothing()
@@ -223,6 +233,19 @@ namespace Rules.Modify
                 Nothing();
             }
         }
+    }
+
+    // A static constructor leaves the type without beforefieldinit: calling Five runs it.
+    public static class Counter
+    {
+        public static int Count;
+
+        static Counter()
+        {
+            Count = Environment.TickCount;
+        }
+
+        public static int Five() => 5;
     }
 }
 

@@ -82,6 +82,9 @@ namespace AlreTro.Modification
 
             // Conservative linear scan: only instructions that run on every path to `ins`
             var handlerStarts = _inspector.Body.ExceptionHandlers.SelectMany(h => new[] { h.HandlerStart, h.FilterStart }).ToArray();
+            if (_inspector.Scan.IsTargeted(ins) || handlerStarts.Contains(ins))
+                return false;
+
             for (var previous = ins.Previous; previous != null; previous = previous.Previous)
             {
                 var flow = previous.OpCode.FlowControl;
