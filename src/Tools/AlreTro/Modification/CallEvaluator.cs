@@ -198,7 +198,7 @@ namespace AlreTro.Modification
                     {
                         foreach (var ov in overridesInHierarchy.OrderBy(ov => basesOfKnownType.IndexOf(ov.Override.DeclaringType)))
                         {
-                            if (ov.Base == calledMethod)
+                            if (ov.Base == currentBase)
                             {
                                 foundOverride = ov;
                                 break;
