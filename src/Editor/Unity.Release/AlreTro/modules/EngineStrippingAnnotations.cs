@@ -365,7 +365,7 @@ namespace AlreTro.EngineStripping
         public bool TryRegisterManagedDependency(EditorToLinkerData.TypeInSceneData sceneData, out EngineModule engineModule)
         {
             engineModule = _context.EngineStripping.ResolveByNativeName(sceneData.moduleName);
-            if (IsForceExcludedModule(engineModule))
+            if (engineModule == null || IsForceExcludedModule(engineModule))
                 return false;
 
             RegisterManagedDependency(engineModule, sceneData);
@@ -452,7 +452,7 @@ namespace AlreTro.EngineStripping
                 switch (requiredBy.Name)
                 {
                     case "RuntimeAnimatorController":
-                        if (_nativeTypes[module.NativeName].ContainsKey("AnimatorController")) // Guards against unmarked native source
+                        if (_nativeTypes.TryGetValue(module.NativeName, out var moduleTypes) && moduleTypes.ContainsKey("AnimatorController")) // Guards against unmarked native source
                             _report.AddNativeDependency(module, "AnimatorController");
                         break;
                 }
