@@ -79,7 +79,7 @@ namespace AlreTro.Steps.Marking
 
         bool IsProcessableReflectionCall(MethodReference method, out Action<IBodyInspector, ReflectionCall, StackItem> handler)
         {
-            if (method.DeclaringType.Name == "Type" || method.DeclaringType.Namespace == "System")
+            if (method.DeclaringType.Name == "Type" && method.DeclaringType.Namespace == "System")
             {
                 switch (method.Name)
                 {
