@@ -18,7 +18,7 @@ namespace AlreTro.Diagnostic
 			if (result.ExitCode != 0 || string.IsNullOrWhiteSpace(result.StdOut))
 				return null;
 
-			return result.StdOut.Trim().ToNPath();
+			return result.StdOut.Trim().Split('\n')[0].Trim().ToNPath();
 		}
 	}
 }
