@@ -365,7 +365,7 @@ namespace AlreTro.EngineStripping
         public bool TryRegisterManagedDependency(EditorToLinkerData.TypeInSceneData sceneData, out EngineModule engineModule)
         {
             engineModule = _context.EngineStripping.ResolveByNativeName(sceneData.moduleName);
-            if (engineModule == null || IsForceExcludedModule(engineModule))
+            if (IsForceExcludedModule(engineModule))
                 return false;
 
             RegisterManagedDependency(engineModule, sceneData);
