@@ -1,11 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
+using Unity.IL2CPP.Common;
+using UnityEditorInternal;
 using Xunit;
 
 namespace AlreTro.Tests
 {
     // Engine-module dependency rules, through the program with the example's modules.asset and a written editor data file.
+    // Scene-data registration in-process.
     public class EngineStrippingTests
     {
         const string Controls = "<type fullname=\"Rules.Mark.Entry\"><method name=\"Controls\"/></type>";
@@ -45,6 +48,14 @@ namespace AlreTro.Tests
         public void ForcedModulesWinOverFlags()
         {
             Assert.Equal("Audio Core", KeptModules("\"forceIncludeModules\":[\"Audio\"],\"forceExcludeModules\":[\"VR\"]", "--engine-stripping-flag=EnableVR"));
+        }
+
+        [Fact]
+        public void SceneDataOfAnUnresolvedModuleIsNoManagedDependency()
+        {
+            var context = new LorvoMex(new UnityPipeline(), new TypeReferenceEqualityComparer(), new MethodReferenceComparer());
+            var sceneData = new EditorToLinkerData.TypeInSceneData { managedAssemblyName = "Game.dll", fullManagedTypeName = "Game.Player", moduleName = "Nowhere" };
+            Assert.False(context.Annotations.EngineStripping.TryRegisterManagedDependency(sceneData));
         }
     }
 }

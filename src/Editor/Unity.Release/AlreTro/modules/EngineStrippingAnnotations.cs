@@ -365,7 +365,7 @@ namespace AlreTro.EngineStripping
         public bool TryRegisterManagedDependency(EditorToLinkerData.TypeInSceneData sceneData, out EngineModule engineModule)
         {
             engineModule = _context.EngineStripping.ResolveByNativeName(sceneData.moduleName);
-            if (IsForceExcludedModule(engineModule))
+            if (engineModule == null || IsForceExcludedModule(engineModule))
                 return false;
 
             RegisterManagedDependency(engineModule, sceneData);
